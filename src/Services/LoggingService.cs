@@ -1,0 +1,61 @@
+using SylaTor.HubSynchronization.WorkerService.LiteDbModel;
+using SylaTor.HubSynchronization.WorkerService.Utility;
+using LiteDB;
+using SylaTor.Core.Adapters;
+using SylaTor.Core.Common;
+
+
+namespace SylaTor.HubSynchronization.WorkerService.Services
+{
+
+    /// <summary>
+    /// Writes to an NLog target rooted at the given app path, at Debug level and above.
+    /// </summary>
+    public class LoggingService
+    {
+
+        private readonly Dictionary<LogTargets, object> _logTargets;
+        private SerilogAdapter _serilogAdapter;
+        /// <summary>
+        /// This is a shared instance field that each Log call rebuilds before writing, so calls
+        /// made at the same time from different threads can write each other's text.
+        /// </summary>
+        private string _message = "";
+        private string _appPath = "";
+
+        public LoggingService(string appPath)
+        {
+            _appPath = appPath;
+            _logTargets = new Dictionary<LogTargets, object>
+             {
+                    { LogTargets.NLog, _appPath }
+             };
+            _serilogAdapter = new SerilogAdapter(LogLevels.Debug, _logTargets);
+        }
+
+        public void LogMessage(string methodName, string message)
+        {
+            _message = "MethodName : " + methodName + " ,";
+            _message = _message + "Message : " + message + " ";
+            _serilogAdapter.WriteInformation(_message);
+        }
+        /// <summary>
+        /// Records only the log id and method name. The text of the message is not included.
+        /// </summary>
+        public void LogInformation(string methodName, Guid id)
+        {
+            _message = $"LogID : {id} , ";
+            _message = _message + "MethodName : " + methodName + " ";
+            _serilogAdapter.WriteInformation(_message);
+        }
+
+        public void LogError(string methodName, Guid id, Exception exception)
+        {
+            _message = $"LogID : {id} , ";
+            _message = _message + "MethodName : " + methodName + " ";
+            // Uses a null-conditional call here while the other methods do not. In practice the
+            // adapter is always set in the constructor.
+            _serilogAdapter?.WriteError(_message, exception);
+        }
+    }
+}
