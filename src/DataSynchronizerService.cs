@@ -14,6 +14,8 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SylaTor.HubSynchronization.Service;
 using System.Net.Http;
+using Area = SylaTor.HubSynchronization.LiteDbModel.Area;
+using Module = SylaTor.HubSynchronization.LiteDbModel.Module;
 
 namespace SylaTor.HubSynchronization.WorkerService;
 
@@ -36,8 +38,9 @@ public class DataSynchronizerService : BackgroundService
     private string _logPath;
     private LoggingService loggingService;
     private readonly string _storageConnectionString;
+    private readonly string _connectivityUrl;
     private readonly Dictionary<string, int> _folderOrders = new Dictionary<string, int>();
-    public DataSynchronizerService(ILogger<DataSynchronizerService> logger, DatabaseSettings dbSettings, string appPath, SharedLiteDbService sharedDbService, string storageConnectionString)
+    public DataSynchronizerService(ILogger<DataSynchronizerService> logger, DatabaseSettings dbSettings, string appPath, SharedLiteDbService sharedDbService, string storageConnectionString, string connectivityUrl = null)
     {
         _logger = logger;
         _sharedDbService = sharedDbService;
@@ -47,6 +50,7 @@ public class DataSynchronizerService : BackgroundService
         _logPath = Path.Combine(appPath, "logs/synchronization/synchronization_log.txt");
         loggingService = new LoggingService(_logPath);
         _storageConnectionString = storageConnectionString;
+        _connectivityUrl = connectivityUrl ?? "https://www.google.com";
     }
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -538,7 +542,6 @@ public class DataSynchronizerService : BackgroundService
             var clientData = scyllaRepo.GetObject(syncActivityLog.EntityID);
             IDataTransformer<Client, SylaTor.HubSynchronization.ScyllaDbModel.Clients> service = new ClientLiteToScylla(_sharedDbService);
             var transformedClients = service.Transform(client, syncActivityLog.ModifiedChanges);
-            _session?.Dispose();
             if (clientData == null)
             {
                 tasks.Add(InsertClientItemAsync(transformedClients, syncActivityLog));
@@ -606,7 +609,6 @@ public class DataSynchronizerService : BackgroundService
             var scyllaUserData = scyllaRepo.GetObject(syncActivityLog.EntityID);
             IDataTransformer<VRAnalytics, UnityLog> service = new VRAnalyticsLiteToScylla(_session);
             var transformedVRAnalytics = service.Transform(vrAnalytics, syncActivityLog.ModifiedChanges);
-            _session?.Dispose();
             if (scyllaUserData == null)
             {
                 tasks.Add(InsertVRAnalyticsItemAsync(transformedVRAnalytics, syncActivityLog));
@@ -1280,7 +1282,7 @@ public class DataSynchronizerService : BackgroundService
                 // inserted locally before the area that lists it.
                 area.Speciality = new List<Speciality>();
                 var scyllaRepo = new AreaSpecialityScyllaDBRepo(_session);
-                var localArea = scyllaRepo.GetAllByArea(syncLogItem.EntityID).ToList();
+                var localArea = scyllaRepo.GetAllByArea(syncLogItem.EntityID.Split('~')[0]).ToList();
                 foreach (var item in localArea)
                 {
                     //Speciality logic
@@ -2330,7 +2332,7 @@ public class DataSynchronizerService : BackgroundService
             using (HttpClient client = new HttpClient())
             {
                 client.Timeout = TimeSpan.FromSeconds(5);
-                using (HttpResponseMessage response = await client.GetAsync("https://www.google.com"))
+                using (HttpResponseMessage response = await client.GetAsync(_connectivityUrl))
                 {
                     return response.IsSuccessStatusCode;
                 }

@@ -10,8 +10,8 @@ using System.Linq;
 namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
 {
     /// <summary>
-    /// Repository for sync-status records in the log_sync table. ClientID, MachineID and
-    /// LastSyncedOn are plain settable state, and no method in this class reads them.
+    /// Repository for sync-status records in the log_sync table. GetAll reads the rows of
+    /// ClientID and MachineID that are still pending and were created after LastSyncedOn.
     /// </summary>
     public class SyncScyllaDBRepo : IRepository<LogSync>
     {
@@ -40,6 +40,13 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public void Delete(LogSync item)
         {
             throw new NotImplementedException();
+        }
+
+        public IEnumerable<LogSync> GetAll()
+        {
+            var mapper = new Mapper(_session);
+            var result = mapper.Fetch<LogSync>("SELECT * FROM log_sync WHERE client_id=? AND machine_id=? AND status=? AND created_on>? ALLOW FILTERING", _clientID, _machineID, "P", _lastSyncedOn);
+            return result.OrderBy(l => l.CreatedOn);
         }
 
         public LogSync GetObject(string id)

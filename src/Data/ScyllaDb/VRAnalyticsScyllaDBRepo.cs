@@ -119,7 +119,35 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
 
         public void Update(UnityLog item)
         {
-            throw new NotImplementedException();
+            var table = new Table<UnityLog>(_session);
+            // Overwrites every listed column on the row whose LogID matches, using the input's
+            // values.
+            var statement = table.Where(u => u.LogID == item.LogID)
+                .Select(u => new UnityLog
+                {
+                    LogID = item.LogID,
+                    ClientID = item.ClientID,
+                    UserPIN = item.UserPIN,
+                    ModuleID = item.ModuleID,
+                    PracticalID = item.PracticalID,
+                    FPSDrop = item.FPSDrop,
+                    DeviceModel = item.DeviceModel,
+                    DeviceName = item.DeviceName,
+                    VRDeviceModel = item.VRDeviceModel,
+                    SessionDuration = item.SessionDuration,
+                    EngagementTime = item.EngagementTime,
+                    CrashReportData = item.CrashReportData,
+                    LocationData = item.LocationData,
+                    IsModuleCompleted = item.IsModuleCompleted,
+                    TaskCompletionRate = item.TaskCompletionRate,
+                    TaskSkipRate = item.TaskSkipRate,
+                    AssessmentData = item.AssessmentData,
+                    StartTime = item.StartTime,
+                    EndTime = item.EndTime,
+                    TaskData = item.TaskData
+                })
+                .Update();
+            _session.ExecuteAsync(statement);
         }
 
         /// <summary>

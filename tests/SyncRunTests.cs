@@ -1,0 +1,97 @@
+using LiteDB;
+using SylaTor.HubSynchronization.LiteDbModel;
+using SylaTor.HubSynchronization.ScyllaDbModel;
+using SylaTor.HubSynchronization.WorkerService.Services;
+using SylaTor.HubSynchronization.WorkerService.Utility;
+using Xunit;
+
+namespace HubSynchronization.Tests;
+
+public class SyncRunTests
+{
+    public SyncRunTests() => Cloud.Reset();
+
+    [Fact]
+    public async Task Offline_run_logs_it_and_moves_nothing()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        var entry = hub.AddPending("Client", Hub.ClientID.ToString());
+
+        await hub.Sync("http://127.0.0.1:9/");
+
+        Assert.Contains("No Internet Connection", hub.Log);
+        Assert.DoesNotContain("Synchronization Started", hub.Log);
+        Assert.Equal("P", hub.LocalEntry(entry.SyncActivityLogID).Status);
+        Assert.Empty(Cloud.Rows<Clients>("SELECT * FROM clients"));
+        Assert.Empty(Cloud.Rows<LogSync>("SELECT * FROM log_sync"));
+    }
+
+    [Fact]
+    public async Task Run_completes_and_moves_the_machines_last_sync_forward()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        var lastSync = DateTime.Now.AddDays(-2);
+        Cloud.Write(new ClientMachines { ClientID = Hub.ClientID.ToString(), MachineID = hub.MachineID, IsActive = true, LastSyncedOn = lastSync });
+
+        await hub.Sync();
+
+        Assert.Contains("Synchronization Started", hub.Log);
+        Assert.Contains("Synchronization Completed", hub.Log);
+        var row = Assert.Single(Cloud.Rows<ClientMachines>("SELECT * FROM client_machines"));
+        Assert.True(row.LastSyncedOn > DateTime.Now.AddMinutes(-1));
+        Assert.True(row.IsActive);
+    }
+
+    [Fact]
+    public async Task Run_without_a_client_machines_row_completes_from_the_default_date()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        // A pending row from long ago is still pulled, since the run reads from DateTime.MinValue.
+        var row = hub.AddCloudPending("clients", Hub.ClientID.ToString());
+        Cloud.Write(new Clients { ClientID = Hub.ClientID.ToString(), Name = "Renamed", Machines = new List<SylaTor.HubSynchronization.ScyllaDbModel.Machine>() });
+
+        await hub.Sync();
+
+        Assert.Contains("ClientMachines not found", hub.Log);
+        Assert.Contains("Synchronization Completed", hub.Log);
+        Assert.Equal("S", Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID)[0].Status);
+        Assert.Empty(Cloud.Rows<ClientMachines>("SELECT * FROM client_machines"));
+    }
+
+    [Fact]
+    public async Task Empty_config_database_logs_the_error_and_moves_nothing()
+    {
+        using var hub = new Hub(config: false);
+        hub.AddClient(hub.MachineID);
+        var entry = hub.AddPending("Client", Hub.ClientID.ToString());
+
+        await hub.Sync();
+
+        Assert.Contains("[Error]", hub.Log);
+        Assert.Contains("ArgumentOutOfRangeException", hub.Log);
+        Assert.DoesNotContain("Synchronization Completed", hub.Log);
+        Assert.Equal("P", hub.LocalEntry(entry.SyncActivityLogID).Status);
+        Assert.Empty(Cloud.Rows<Clients>("SELECT * FROM clients"));
+    }
+
+    [Fact]
+    public void LiteDbService_opens_the_protected_hub_database_and_DatabaseService_an_open_one()
+    {
+        using var hub = new Hub();
+        var service = new LiteDbService(hub.Settings);
+        service.Execute(db => db.GetCollection<Speciality>("Speciality").Insert(new Speciality { SpecialityID = "S1", Title = "Cardiology" }));
+        Assert.Equal("Cardiology", service.Execute(db => db.GetCollection<Speciality>("Speciality").FindById("S1").Title));
+        Assert.Throws<LiteException>(() => new LiteDatabase(hub.Settings.LiteDb.DatabasePath).GetCollectionNames().ToList());
+
+        var plainPath = Path.Combine(hub.Dir, "plain.db");
+        using (var database = new DatabaseService(plainPath))
+        {
+            database.GetCollection<Speciality>("Speciality").Insert(new Speciality { SpecialityID = "S2", Title = "Surgery" });
+        }
+        using var reopened = new LiteDatabase(plainPath);
+        Assert.Equal("Surgery", reopened.GetCollection<Speciality>("Speciality").FindById("S2").Title);
+    }
+}
