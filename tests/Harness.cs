@@ -22,7 +22,7 @@ namespace HubSynchronization.Tests;
 public sealed class Hub : IDisposable
 {
     public const string Online = "http://127.0.0.1:8089/";
-    public const string Keyspace = "hubsync_test";
+    public static readonly string Keyspace = Environment.GetEnvironmentVariable("HUBSYNC_TEST_KEYSPACE") ?? "hubsync_test";
     public static readonly Guid ClientID = Guid.Parse("6f1c2a9e-0d7b-4f55-9a51-1b0c2a6d7e01");
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "hubsync-" + Guid.NewGuid().ToString("N"));
