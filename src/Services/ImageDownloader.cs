@@ -32,7 +32,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
             if (string.IsNullOrEmpty(assetsPath))
             {
                 // Use LocalApplicationData path
-                var localDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var localDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
                 var appFolder = Path.Combine(localDataPath, "SylaTorHub");
                 // With no path given, files land under
                 // LocalApplicationData/SylaTorHub/Assets/Images/Modules or Images/Packages.
