@@ -50,8 +50,9 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                     });
                 }
 
-                // The client id and PIN come from the client-user row, not from the Users row.
-                // Without that row, ClientId becomes an empty string and Pin becomes null.
+                // The client id, PIN, speciality and year batch come from the client-user row, not
+                // from the Users row. Without that row, ClientId becomes an empty string and the
+                // others null.
                 IRepository<ClientUsers> scyllaDBRepo = new ClientUsersScyllaDBRepo(_session);
                 var clientUser = scyllaDBRepo.GetObject(Convert.ToString(source.UserID));
 
@@ -112,7 +113,9 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                         UserName = source.UserName,
                         IsTermsAccepted = source.IsTermsAccepted,
                         IsUserGuide = source.IsUserGuide,
-                        Pin = clientUser?.UserPin
+                        Pin = clientUser?.UserPin,
+                        Speciality = clientUser?.Speciality,
+                        YearBatch = clientUser?.YearBatch
                     };
                 }
                 else if (destination != null && modifiedChanges != null)
