@@ -99,7 +99,7 @@ public class ActivityLogTests
             (v.VRAnalyticsLogID, v.ClientID, v.UserPin, v.DeviceModel, v.VrDeviceModel, v.FpsDrop, v.TaskCompletionRate, v.StartTime, v.EndTime));
         Assert.Equal(("Null hand", "Leeds", "Suturing", "Done"),
             (Assert.Single(v.CrashReportData).Message, v.LocationData.City, Assert.Single(v.AssessmentData).QuizName, Assert.Single(v.TaskData).TaskStatus));
-        Assert.All(rows, r => Assert.Equal("S", Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", r.LogID)[0].Status));
+        Assert.All(rows, r => Assert.Equal("S", Cloud.Status(r)));
     }
 
     [Fact]

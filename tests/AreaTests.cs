@@ -24,7 +24,7 @@ public class AreaTests
         Assert.Equal("Heart", area.Title);
         Assert.Equal(new[] { "S1:Cardiology", "S2:Cardiac Surgery" }, area.Speciality.Select(s => $"{s.SpecialityID}:{s.Title}").OrderBy(s => s));
         Assert.Equal(new[] { "S1", "S2" }, LocalSpecialities(hub).Where(s => s.IsActive).Select(s => s.SpecialityID).OrderBy(s => s));
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
     }
 
     [Fact]
@@ -41,7 +41,7 @@ public class AreaTests
         Assert.Equal(new[] { "S1", "S3" }, LocalArea(hub, "A1").Speciality.Select(s => s.SpecialityID));
         Assert.Equal("Neurology", hub.LocalOne<Speciality>("Speciality", s => s.SpecialityID == "S3").Title);
         Assert.Single(hub.Local(db => db.GetCollection<Area>("Area").FindAll().ToList()));
-        Assert.Equal("S", Status(added));
+        Assert.Equal("S", Cloud.Status(added));
 
         // The hub deactivates it; the rename brings it back under its new title.
         hub.Local(db =>
@@ -63,7 +63,7 @@ public class AreaTests
         var local = hub.LocalOne<Speciality>("Speciality", s => s.SpecialityID == "S3");
         Assert.Equal(("Neurosurgery", true), (local.Title, local.IsActive));
         Assert.Equal(2, LocalSpecialities(hub).Count);
-        Assert.Equal("S", Status(renamed));
+        Assert.Equal("S", Cloud.Status(renamed));
     }
 
     [Fact]
@@ -82,7 +82,7 @@ public class AreaTests
 
         Assert.Equal(new[] { "S2" }, LocalArea(hub, "A1").Speciality.Select(s => s.SpecialityID));
         Assert.Equal(new[] { "S2", "S9" }, LocalSpecialities(hub).Select(s => s.SpecialityID).OrderBy(s => s));
-        Assert.Equal("S", Status(one));
+        Assert.Equal("S", Cloud.Status(one));
 
         var whole = hub.AddCloudPending("area_speciality", "A1", Cloud.Change("IsDeleted", "true"));
         await hub.Sync();
@@ -90,7 +90,7 @@ public class AreaTests
         Assert.Null(LocalArea(hub, "A1"));
         Assert.Equal(new[] { "S9" }, LocalSpecialities(hub).Select(s => s.SpecialityID));
         Assert.NotNull(LocalArea(hub, "A2"));
-        Assert.Equal("S", Status(whole));
+        Assert.Equal("S", Cloud.Status(whole));
     }
 
     [Fact]
@@ -109,7 +109,7 @@ public class AreaTests
         Assert.Contains("Synchronization Completed", hub.Log);
         Assert.Null(LocalArea(hub, "A1"));
         Assert.Empty(LocalSpecialities(hub));
-        Assert.Equal("P", Status(row));
+        Assert.Equal("P", Cloud.Status(row));
     }
 
     private static void CloudSpeciality(string areaID, string areaName, string specialityID, string specialityName) =>
@@ -131,6 +131,4 @@ public class AreaTests
     private static List<Speciality> LocalSpecialities(Hub hub) =>
         hub.Local(db => db.GetCollection<Speciality>("Speciality").FindAll().ToList());
 
-    private static string Status(LogSync row) =>
-        Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID).Single().Status;
 }

@@ -1,3 +1,4 @@
+using Azure.Storage.Blobs;
 using Cassandra;
 using LiteDB;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -159,12 +160,26 @@ public static class Cloud
     public static ModifiedChanges Change(string property, string newValue, string oldValue = null) =>
         new ModifiedChanges { PropertyName = property, NewValue = newValue, OldValue = oldValue };
 
-    public static void Reset()
+    public static void Reset() => Execute("TRUNCATE " + Tables);
+
+    /// <summary>Plain SQL on the keyspace, with positional parameters $1, $2, ...</summary>
+    public static void Execute(string sql, params object[] values)
     {
         using var connection = new NpgsqlConnection($"Host=127.0.0.1;Port=9042;Username=hubsync;Password=hubsync;Database={Hub.Keyspace}");
         connection.Open();
-        using var command = new NpgsqlCommand("TRUNCATE " + Tables, connection);
+        using var command = new NpgsqlCommand(sql, connection);
+        command.Parameters.AddRange(values.Select(v => new NpgsqlParameter { Value = v }).ToArray());
         command.ExecuteNonQuery();
+    }
+
+    public static string Status(LogSync row) =>
+        Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID).Single().Status;
+
+    public static void UploadImage(string container, Guid id, byte[] bytes)
+    {
+        var client = new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient(container);
+        client.CreateIfNotExists();
+        client.GetBlobClient($"{id}.jpg").Upload(new BinaryData(bytes), overwrite: true);
     }
 
     public static ISession Session() => Cluster.Builder().AddContactPoint("127.0.0.1").WithPort(9042)

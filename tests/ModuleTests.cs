@@ -1,5 +1,3 @@
-using Azure.Storage.Blobs;
-using Npgsql;
 using SylaTor.HubSynchronization.LiteDbModel;
 using SylaTor.HubSynchronization.ScyllaDbModel;
 using Xunit;
@@ -43,7 +41,7 @@ public class ModuleTests
         Assert.Equal(("Suturing", "About Suturing", 1, moduleID.ToString()),
             (practical.Title, practical.Description, practical.Order, practical.Module));
         Assert.Equal(image, File.ReadAllBytes(ImagePath(hub)));
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
     }
 
     [Fact]
@@ -69,7 +67,7 @@ public class ModuleTests
         Assert.Single(hub.Local(db => db.GetCollection<Module>("Module").FindAll().ToList()));
         Assert.Equal(new[] { first.ToString() },
             hub.Local(db => db.GetCollection<Practical>("Practical").FindAll().Select(p => p.PracticalID).ToList()));
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
     }
 
     [Fact]
@@ -101,7 +99,7 @@ public class ModuleTests
         Assert.Equal("Old practical", Assert.Single(module.Practicals).Title);
         Assert.Equal("Old practical", hub.LocalOne<Practical>("Practical", p => p.PracticalID == first.ToString()).Title);
         Assert.Null(hub.LocalOne<Practical>("Practical", p => p.PracticalID == second.ToString()));
-        Assert.Equal("P", Status(row));
+        Assert.Equal("P", Cloud.Status(row));
     }
 
     [Fact]
@@ -117,7 +115,7 @@ public class ModuleTests
 
         Assert.False(File.Exists(ImagePath(hub)));
         Assert.Equal("Surgery Basics", LocalModule(hub).Title);
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
         Assert.Contains("Synchronization Completed", hub.Log);
 
         var local = new byte[] { 9, 9, 9 };
@@ -128,7 +126,7 @@ public class ModuleTests
         await hub.Sync();
 
         Assert.Equal(local, File.ReadAllBytes(ImagePath(hub)));
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
     }
 
     private static Guid Id(char lead) => Guid.Parse(lead + Guid.NewGuid().ToString()[1..]);
@@ -155,27 +153,13 @@ public class ModuleTests
     private void License(string clientID) =>
         Cloud.Write(new ClientModules { ClientID = clientID, ModuleID = moduleID, ExpiresOn = Expiry });
 
-    private void DeleteRow(Guid practicalID)
-    {
-        using var connection = new NpgsqlConnection($"Host=127.0.0.1;Port=9042;Username=hubsync;Password=hubsync;Database={Hub.Keyspace}");
-        connection.Open();
-        using var command = new NpgsqlCommand("DELETE FROM module_practicals WHERE module_id=@m AND practical_id=@p", connection);
-        command.Parameters.AddWithValue("m", moduleID);
-        command.Parameters.AddWithValue("p", practicalID);
-        command.ExecuteNonQuery();
-    }
+    private void DeleteRow(Guid practicalID) =>
+        Cloud.Execute("DELETE FROM module_practicals WHERE module_id=$1 AND practical_id=$2", moduleID, practicalID);
 
-    private void UploadImage(byte[] bytes)
-    {
-        var container = new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient("eo-hub-module-images");
-        container.CreateIfNotExists();
-        container.GetBlobClient($"{moduleID}.jpg").Upload(new BinaryData(bytes), overwrite: true);
-    }
+    private void UploadImage(byte[] bytes) => Cloud.UploadImage("eo-hub-module-images", moduleID, bytes);
 
     private string ImagePath(Hub hub) => Path.Combine(hub.ModuleImages, $"{moduleID}.jpg");
 
     private Module LocalModule(Hub hub) => hub.LocalOne<Module>("Module", m => m.ModuleID == moduleID.ToString());
 
-    private static string Status(LogSync row) =>
-        Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID)[0].Status;
 }

@@ -1,4 +1,3 @@
-using Azure.Storage.Blobs;
 using SylaTor.HubSynchronization.LiteDbModel;
 using SylaTor.HubSynchronization.ScyllaDbModel;
 using Xunit;
@@ -32,7 +31,7 @@ public class PackageTests
             AddPractical(rootTopic, "Basics", 1, "Alpha", 1),
             AddPractical(rootTopic, "Basics", 1, "Airway", 2),
         };
-        await UploadImage(package, new byte[] { 1, 2, 3 });
+        Cloud.UploadImage("eo-hub-package-images", package, new byte[] { 1, 2, 3 });
         var row = hub.AddCloudPending("package_practicals", $"{package}~{nestedTopic}~{practicals[0]}");
 
         await hub.Sync();
@@ -51,7 +50,7 @@ public class PackageTests
         var suturing = local.Children[1].Practicals[3];
         Assert.Equal((practicals[1].ToString(), ModuleOf(practicals[1]).ToString()), (suturing.PracticalID, suturing.Module));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(hub.PackageImages, $"{package}.jpg")));
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
     }
 
     [Fact]
@@ -74,9 +73,9 @@ public class PackageTests
         await hub.Sync();
 
         Assert.Empty(hub.Local(db => db.GetCollection<Package>("Package").FindAll().ToList()));
-        Assert.Equal(("S", "S"), (Status(deletedRow), Status(changedRow)));
+        Assert.Equal(("S", "S"), (Cloud.Status(deletedRow), Cloud.Status(changedRow)));
         // A package missing from the client's list fails after the removal and stays pending.
-        Assert.Equal("P", Status(foreignRow));
+        Assert.Equal("P", Cloud.Status(foreignRow));
         Assert.Contains("[Error]", hub.Log);
     }
 
@@ -97,7 +96,7 @@ public class PackageTests
         Assert.Equal(("Unknown Area", "Unknown Speciality"), (local.Area, local.Speciality));
         var practical = Assert.Single(Assert.Single(local.Children).Practicals);
         Assert.Equal(kept.ToString(), practical.PracticalID);
-        Assert.Equal("S", Status(row));
+        Assert.Equal("S", Cloud.Status(row));
     }
 
     // One package_practicals row (of this test's package unless another is named), and its
@@ -129,13 +128,5 @@ public class PackageTests
         return new Guid(bytes);
     }
 
-    private static async Task UploadImage(Guid id, byte[] content)
-    {
-        var container = new BlobServiceClient("UseDevelopmentStorage=true").GetBlobContainerClient("eo-hub-package-images");
-        await container.CreateIfNotExistsAsync();
-        await container.GetBlobClient($"{id}.jpg").UploadAsync(new BinaryData(content), overwrite: true);
-    }
 
-    private static string Status(LogSync row) =>
-        Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID)[0].Status;
 }

@@ -57,7 +57,7 @@ public class SyncRunTests
 
         Assert.Contains("ClientMachines not found", hub.Log);
         Assert.Contains("Synchronization Completed", hub.Log);
-        Assert.Equal("S", Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID)[0].Status);
+        Assert.Equal("S", Cloud.Status(row));
         Assert.Empty(Cloud.Rows<ClientMachines>("SELECT * FROM client_machines"));
     }
 

@@ -149,7 +149,7 @@ public class UsersAndClientsTests
         Assert.Equal(("dr.lee", "Sam", "Lee"), (user.UserName, user.FullName.FirstName, user.FullName.LastName));
         // Pushed back later, the user's client_users row must keep these.
         Assert.Equal(("Surgery", "2024"), (user.Speciality, user.YearBatch));
-        Assert.Equal("S", Status(created));
+        Assert.Equal("S", Cloud.Status(created));
 
         // The cloud row also holds a change that the log row does not name; it stays out.
         cloudUser.FullName.FirstName = "Samuel";
@@ -166,7 +166,7 @@ public class UsersAndClientsTests
         Assert.Equal(("Samuel", "Lee", true), (user.FullName.FirstName, user.FullName.LastName, user.IsLocked));
         Assert.Equal(new[] { "Trainer", "Admin" }, user.Roles);
         Assert.Equal(("lee@stmary.org", "2468"), (user.Email, user.Pin));
-        Assert.Equal("S", Status(changed));
+        Assert.Equal("S", Cloud.Status(changed));
 
         Cloud.Write(new ClientUsers { ClientID = Hub.ClientID, UserID = userID, UserPin = "1357", Speciality = "Surgery", YearBatch = "2024" });
         var pin = hub.AddCloudPending("client_users", userID.ToString());
@@ -175,7 +175,7 @@ public class UsersAndClientsTests
 
         user = Assert.Single(hub.Local(db => db.GetCollection<User>("User").FindAll().ToList()));
         Assert.Equal(("1357", "Samuel", "lee@stmary.org"), (user.Pin, user.FullName.FirstName, user.Email));
-        Assert.Equal("S", Status(pin));
+        Assert.Equal("S", Cloud.Status(pin));
     }
 
     [Fact]
@@ -201,7 +201,7 @@ public class UsersAndClientsTests
         var client = Assert.Single(hub.Local(db => db.GetCollection<Client>("Client").FindAll().ToList()));
         Assert.Equal(("St. Mary Hospital", "York"), (client.Name, client.Address.City));
         Assert.Equal(("Lab 1", true), (Assert.Single(client.Machines).Name, client.Machines[0].IsActive));
-        Assert.Equal("S", Status(created));
+        Assert.Equal("S", Cloud.Status(created));
 
         cloudClient.Name = "St. Mary Teaching Hospital";
         cloudClient.Machines.Add(new Machine { MachineID = "MACHINE-B", Name = "Lab 2", IsActive = true });
@@ -213,7 +213,7 @@ public class UsersAndClientsTests
         client = Assert.Single(hub.Local(db => db.GetCollection<Client>("Client").FindAll().ToList()));
         Assert.Equal("St. Mary Teaching Hospital", client.Name);
         Assert.Equal(new[] { hub.MachineID, "MACHINE-B" }, client.Machines.Select(m => m.MachineID));
-        Assert.Equal("S", Status(updated));
+        Assert.Equal("S", Cloud.Status(updated));
     }
 
     // A local "Client" entry of the given machine and status.
@@ -234,6 +234,4 @@ public class UsersAndClientsTests
         return entry.SyncActivityLogID;
     }
 
-    private static string Status(LogSync row) =>
-        Cloud.Rows<LogSync>("SELECT * FROM log_sync WHERE log_id=?", row.LogID)[0].Status;
 }
