@@ -25,13 +25,7 @@ namespace Cassandra
 
     public class QueryOptions
     {
-        public ConsistencyLevel ConsistencyLevel { get; private set; } = ConsistencyLevel.LocalOne;
-
-        public QueryOptions SetConsistencyLevel(ConsistencyLevel level)
-        {
-            ConsistencyLevel = level;
-            return this;
-        }
+        public QueryOptions SetConsistencyLevel(ConsistencyLevel level) => this;
     }
 
     public class SocketOptions
