@@ -1450,6 +1450,7 @@ public class DataSynchronizerService : BackgroundService
 
     private async Task AddModulePracticalToLiteDbAsync(LogSync syncActivityLog)
     {
+        Cassandra.ISession session = null;
         try
         {
             var cluster = Cluster.Builder()
@@ -1458,17 +1459,17 @@ public class DataSynchronizerService : BackgroundService
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
                 .WithQueryOptions(new QueryOptions().SetConsistencyLevel(Enum.Parse<ConsistencyLevel>(_databaseSettings.ScyllaDb.Consistency)))
                 .Build();
-            _session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
+            session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
             // The module id is the part of EntityID before the first '~'. For example, "M1~P3"
             // gives "M1", and "M1" alone gives "M1".
             var moduleID = Convert.ToString(syncActivityLog.EntityID.Split("~")[0]); // Get module ID from sync log
-            var practicalScyllaRepo = new ModulePracticalsScyllaDBRepo(_session);
+            var practicalScyllaRepo = new ModulePracticalsScyllaDBRepo(session);
             // Practicals are ordered by PracticalID, which sets the order in which they are
             // inserted and added to module.Practicals.
             var modulePracticalsList = practicalScyllaRepo.GetAllByModuleID(moduleID)
                 .OrderBy(m => m.PracticalID)
                 .ToList();
-            var clientMachinesScyllaRepo = new ClientModulesScyllaDBRepo(_session);
+            var clientMachinesScyllaRepo = new ClientModulesScyllaDBRepo(session);
             var clientModules = clientMachinesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
             ClientModules? module = null;
             if (Guid.TryParse(moduleID, out Guid moduleGuid))
@@ -1549,14 +1550,14 @@ public class DataSynchronizerService : BackgroundService
 
 
             
-            IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session); //Update Log Sync
+            IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(session); //Update Log Sync
             syncRepository.Update(syncActivityLog);
         }
         catch (Exception ex)
         {
             loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, syncActivityLog.LogID, ex);
         }
-        finally { _session?.Dispose(); }
+        finally { session?.Dispose(); }
     }
 
     /// <summary>
@@ -1818,9 +1819,8 @@ public class DataSynchronizerService : BackgroundService
 
             //1. Delete the existing LiteDB ods
             Package packageObj = null;
-            // The local package is deleted first. It is rebuilt only when the client package is
-            // not deleted and the entry carries no field changes. In every other case the package
-            // stays removed.
+            // The local package is deleted first and rebuilt from the cloud rows, which hold the
+            // current values, unless the client package is deleted.
             await _sharedDbService.ExecuteAsync(
             db =>
             {
@@ -1835,11 +1835,7 @@ public class DataSynchronizerService : BackgroundService
             // this line throws.
             if (clientPackages.IsDeleted == false)
             {
-            // 2.1 If entire package is modified, Create package in LiteDB
-            if (syncActivityLog.ModifiedChanges == null || syncActivityLog.ModifiedChanges.Count() == 0)
-            {
                 AddPackagePracticalScyllaToLite(packageID, syncActivityLog);
-            }
             }
            
 

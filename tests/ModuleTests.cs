@@ -71,6 +71,30 @@ public class ModuleTests
     }
 
     [Fact]
+    public async Task Modules_given_together_all_land_with_their_images_in_one_run()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        var modules = new[] { moduleID, Guid.NewGuid(), Guid.NewGuid() };
+        var rows = modules.Select(module =>
+        {
+            WriteRow(Guid.NewGuid(), "Knots", 1, module: module);
+            License(Hub.ClientID.ToString(), module);
+            UploadImage(module.ToByteArray(), module);
+            return hub.AddCloudPending("module_practicals", module.ToString());
+        }).ToList();
+
+        await hub.Sync();
+
+        foreach (var module in modules)
+        {
+            Assert.Equal("Knots", Assert.Single(LocalModule(hub, module).Practicals).Title);
+            Assert.Equal(module.ToByteArray(), File.ReadAllBytes(ImagePath(hub, module)));
+        }
+        Assert.Equal(new[] { "S", "S", "S" }, rows.Select(Cloud.Status));
+    }
+
+    [Fact]
     public async Task Module_missing_from_the_clients_modules_is_logged_and_the_local_module_stays()
     {
         using var hub = new Hub();
@@ -131,10 +155,10 @@ public class ModuleTests
 
     private static Guid Id(char lead) => Guid.Parse(lead + Guid.NewGuid().ToString()[1..]);
 
-    private void WriteRow(Guid practicalID, string practicalTitle, int order, Guid? creator = null, string title = "Surgery Basics") =>
+    private void WriteRow(Guid practicalID, string practicalTitle, int order, Guid? creator = null, string title = "Surgery Basics", Guid? module = null) =>
         Cloud.Write(new ModulePracticals
         {
-            ModuleID = moduleID,
+            ModuleID = module ?? moduleID,
             PracticalID = practicalID,
             Title = title,
             Description = "VR basics",
@@ -150,16 +174,17 @@ public class ModuleTests
             CreatedOn = DateTime.Now.AddDays(-10)
         });
 
-    private void License(string clientID) =>
-        Cloud.Write(new ClientModules { ClientID = clientID, ModuleID = moduleID, ExpiresOn = Expiry });
+    private void License(string clientID, Guid? module = null) =>
+        Cloud.Write(new ClientModules { ClientID = clientID, ModuleID = module ?? moduleID, ExpiresOn = Expiry });
 
     private void DeleteRow(Guid practicalID) =>
         Cloud.Execute("DELETE FROM module_practicals WHERE module_id=$1 AND practical_id=$2", moduleID, practicalID);
 
-    private void UploadImage(byte[] bytes) => Cloud.UploadImage("eo-hub-module-images", moduleID, bytes);
+    private void UploadImage(byte[] bytes, Guid? module = null) => Cloud.UploadImage("eo-hub-module-images", module ?? moduleID, bytes);
 
-    private string ImagePath(Hub hub) => Path.Combine(hub.ModuleImages, $"{moduleID}.jpg");
+    private string ImagePath(Hub hub, Guid? module = null) => Path.Combine(hub.ModuleImages, $"{module ?? moduleID}.jpg");
 
-    private Module LocalModule(Hub hub) => hub.LocalOne<Module>("Module", m => m.ModuleID == moduleID.ToString());
+    private Module LocalModule(Hub hub, Guid? module = null) =>
+        hub.LocalOne<Module>("Module", m => m.ModuleID == (module ?? moduleID).ToString());
 
 }

@@ -54,26 +54,43 @@ public class PackageTests
     }
 
     [Fact]
-    public async Task A_package_is_removed_and_not_rebuilt_when_deleted_changed_or_not_the_clients()
+    public async Task A_package_entry_naming_its_changes_rebuilds_the_package_with_the_new_values()
     {
         using var hub = new Hub();
         hub.AddClient(hub.MachineID);
-        Guid deleted = Guid.NewGuid(), changed = Guid.NewGuid(), foreign = Guid.NewGuid();
-        foreach (var id in new[] { deleted, changed, foreign })
+        hub.Local(db => db.GetCollection<Package>("Package").Insert(new Package { PackageID = package.ToString(), Title = "Anatomy Pack" }));
+        Cloud.Write(new ClientPackages { ClientID = Hub.ClientID.ToString(), PackageID = package });
+        var topic = Guid.NewGuid();
+        var practical = AddPractical(topic, "Basics", 1, "Advanced suturing", 1);
+        var row = hub.AddCloudPending("package_practicals", $"{package}~{topic}~{practical}",
+            Cloud.Change("PracticalTitle", "Advanced suturing", "Suturing"));
+
+        await hub.Sync();
+
+        var local = hub.LocalOne<Package>("Package", p => p.PackageID == package.ToString());
+        Assert.Equal("Advanced suturing", Assert.Single(Assert.Single(local.Children).Practicals).Title);
+        Assert.Equal("S", Cloud.Status(row));
+    }
+
+    [Fact]
+    public async Task A_package_is_removed_and_not_rebuilt_when_deleted_or_not_the_clients()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        Guid deleted = Guid.NewGuid(), foreign = Guid.NewGuid();
+        foreach (var id in new[] { deleted, foreign })
         {
             hub.Local(db => db.GetCollection<Package>("Package").Insert(new Package { PackageID = id.ToString(), Title = "Anatomy Pack" }));
             AddPractical(Guid.NewGuid(), "Basics", 1, "Suturing", 1, true, id);
         }
         Cloud.Write(new ClientPackages { ClientID = Hub.ClientID.ToString(), PackageID = deleted, IsDeleted = true });
-        Cloud.Write(new ClientPackages { ClientID = Hub.ClientID.ToString(), PackageID = changed });
         var deletedRow = hub.AddCloudPending("client_packages", deleted.ToString());
-        var changedRow = hub.AddCloudPending("package_practicals", changed.ToString(), Cloud.Change("Title", "Renamed"));
         var foreignRow = hub.AddCloudPending("client_packages", foreign.ToString());
 
         await hub.Sync();
 
         Assert.Empty(hub.Local(db => db.GetCollection<Package>("Package").FindAll().ToList()));
-        Assert.Equal(("S", "S"), (Cloud.Status(deletedRow), Cloud.Status(changedRow)));
+        Assert.Equal("S", Cloud.Status(deletedRow));
         // A package missing from the client's list fails after the removal and stays pending.
         Assert.Equal("P", Cloud.Status(foreignRow));
         Assert.Contains("[Error]", hub.Log);
