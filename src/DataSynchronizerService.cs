@@ -81,7 +81,7 @@ public class DataSynchronizerService : BackgroundService
             };
             _configLiteDb = new LiteDatabase(configConnectionString);
 
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -245,7 +245,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -309,7 +309,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -363,7 +363,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -396,7 +396,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -420,7 +420,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -444,7 +444,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -477,7 +477,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -501,7 +501,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -526,7 +526,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -593,7 +593,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -625,7 +625,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -667,7 +667,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -728,6 +728,7 @@ public class DataSynchronizerService : BackgroundService
         }
         catch (Exception ex)
         {
+            loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, Guid.Empty, ex);
             return;
         }
         finally { _session?.Dispose(); }
@@ -802,7 +803,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -820,9 +821,9 @@ public class DataSynchronizerService : BackgroundService
             });
             if (client == null)
             {
-                tasks.Add(InsertClientToLiteDbAsync(clientData, syncActivityLog));
+                await InsertClientToLiteDbAsync(clientData, syncActivityLog);
             }
-            else tasks.Add(UpdateClientToLiteDbAsync(clientData, syncActivityLog));
+            else await UpdateClientToLiteDbAsync(clientData, syncActivityLog);
         }
         catch (Exception ex)
         {
@@ -866,7 +867,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -884,9 +885,9 @@ public class DataSynchronizerService : BackgroundService
             });
             if (client == null)
             {
-                tasks.Add(InsertUserToLiteDbAsync(userData, syncActivityLog));
+                await InsertUserToLiteDbAsync(userData, syncActivityLog);
             }
-            else tasks.Add(UpdateUserToLiteDbAsync(userData, syncActivityLog));
+            else await UpdateUserToLiteDbAsync(userData, syncActivityLog);
         }
         catch (Exception ex)
         {
@@ -930,7 +931,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -948,9 +949,9 @@ public class DataSynchronizerService : BackgroundService
             });
             if (client == null)
             {
-                tasks.Add(InsertClientUsersToLiteDbAsync(userData, syncActivityLog));
+                await InsertClientUsersToLiteDbAsync(userData, syncActivityLog);
             }
-            else tasks.Add(UpdateClientUsersToLiteDbAsync(userData, syncActivityLog));
+            else await UpdateClientUsersToLiteDbAsync(userData, syncActivityLog);
         }
         catch (Exception ex)
         {
@@ -965,7 +966,7 @@ public class DataSynchronizerService : BackgroundService
             await _sharedDbService.ExecuteAsync(db =>
             {
                 IRepository<User> scyllaRepo = new UserLiteDBRepository(db);
-                scyllaRepo.Update(user);
+                scyllaRepo.Insert(user);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -994,7 +995,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1068,7 +1069,7 @@ public class DataSynchronizerService : BackgroundService
             // unchanged, and its sync entry is not updated.
             if (user == null)
             {
-                tasks.Add(InsertVRAnalyticsToLiteDbAsync(vrAnalyticsData, syncActivityLog));
+                await InsertVRAnalyticsToLiteDbAsync(vrAnalyticsData, syncActivityLog);
             }
         }
         catch (Exception ex)
@@ -1097,7 +1098,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1124,13 +1125,14 @@ public class DataSynchronizerService : BackgroundService
             // The same rule applies: only absent user activity logs are inserted.
             if (log == null)
             {
-                tasks.Add(InsertUserActivityLogToLiteDbAsync(userActivityLogData, syncActivityLog));
+                await InsertUserActivityLogToLiteDbAsync(userActivityLogData, syncActivityLog);
             }
         }
         catch (Exception ex)
         {
             loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, syncActivityLog.LogID, ex);
         }
+        finally { _session?.Dispose(); }
     }
     private async Task InsertUserActivityLogToLiteDbAsync(UserActivityLog userActivityLog, LogSync syncLogItem)
     {
@@ -1152,7 +1154,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1183,13 +1185,14 @@ public class DataSynchronizerService : BackgroundService
             // The same rule applies: only absent practical activity logs are inserted.
             if (log == null)
             {
-                tasks.Add(InsertPracticalActivityLogToLiteDbAsync(practicalActivityLogData, syncActivityLog));
+                await InsertPracticalActivityLogToLiteDbAsync(practicalActivityLogData, syncActivityLog);
             }
         }
         catch (Exception ex)
         {
             loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, syncActivityLog.LogID, ex);
         }
+        finally { _session?.Dispose(); }
     }
     private async Task InsertPracticalActivityLogToLiteDbAsync(PracticalActivityLog practicalActivityLog, LogSync syncLogItem)
     {
@@ -1213,7 +1216,7 @@ public class DataSynchronizerService : BackgroundService
         {
             var areaID = "";
 
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1245,7 +1248,7 @@ public class DataSynchronizerService : BackgroundService
                     IRepository<Area> repository = new AreaLiteDBRepo(db);
                     return repository.GetObject(areaID);
                 });
-                DeleteAreasFromLiteDbAsync(areaData, syncActivityLog);
+                await DeleteAreasFromLiteDbAsync(areaData, syncActivityLog);
             }
             else
             {
@@ -1259,9 +1262,9 @@ public class DataSynchronizerService : BackgroundService
                 });
                 if (localArea == null)
                 {
-                    tasks.Add(InsertAreasToLiteDbAsync(areaData, syncActivityLog));
+                    await InsertAreasToLiteDbAsync(areaData, syncActivityLog);
                 }
-                else tasks.Add(UpdateAreasToLiteDbAsync(areaData, syncActivityLog));
+                else await UpdateAreasToLiteDbAsync(areaData, syncActivityLog);
             }
         }
         catch (Exception ex)
@@ -1297,7 +1300,7 @@ public class DataSynchronizerService : BackgroundService
                 }
                 localScyllaRepo.Insert(area);
             });
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1419,7 +1422,7 @@ public class DataSynchronizerService : BackgroundService
                     localScyllaRepo.Delete(area);
                 }
             });
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                .WithPort(_databaseSettings.ScyllaDb.Port)
                .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1453,7 +1456,7 @@ public class DataSynchronizerService : BackgroundService
         Cassandra.ISession session = null;
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1568,7 +1571,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1802,7 +1805,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)
@@ -1866,11 +1869,11 @@ public class DataSynchronizerService : BackgroundService
 
             // Insert in Litedb
             var insertPackages = BuildPackagesFromPracticals(allPackagePracticals, syncActivityLog);
-            // Blocking on Result runs the whole build synchronously. Each package is then queued
-            // for insertion and is written at the next flush.
+            // Blocking on Result runs the whole build synchronously. Each package is then written
+            // before the entry's session is closed.
             foreach (var package in insertPackages.Result)
             {
-                tasks.Add(InsertPackageToLiteDbAsync(package, syncActivityLog));
+                InsertPackageToLiteDbAsync(package, syncActivityLog).Wait();
             }
         }
         catch (Exception ex)
@@ -2200,7 +2203,7 @@ public class DataSynchronizerService : BackgroundService
     {
         try
         {
-            var cluster = Cluster.Builder()
+            using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
                 .WithPort(_databaseSettings.ScyllaDb.Port)
                 .WithCredentials(_databaseSettings.ScyllaDb.UserName, _databaseSettings.ScyllaDb.Password)

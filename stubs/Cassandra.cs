@@ -1,7 +1,8 @@
 // Stand-in for the Cassandra C# driver: only the members this project calls, storing the keyspace
 // in PostgreSQL (one database per keyspace, tables from schema.sql) through Npgsql.
 // CQL runs as written with "?" turned into $1, $2, ... and ALLOW FILTERING dropped; inserts and
-// updates are upserts. UDT, list and tuple columns are jsonb, keyed by the UdtMap field names.
+// updates are upserts; as on the server, an update may not set a key column. UDT, list and tuple
+// columns are jsonb, keyed by the UdtMap field names. Disposing a cluster closes its sessions.
 
 using System.Collections;
 using System.Collections.Concurrent;
@@ -76,6 +77,13 @@ namespace Cassandra
         public IDictionary<IPEndPoint, Exception> Errors { get; }
     }
 
+    public class InvalidQueryException : Exception
+    {
+        public InvalidQueryException(string message) : base(message)
+        {
+        }
+    }
+
     public class Builder
     {
         private string _host = "localhost";
@@ -118,8 +126,9 @@ namespace Cassandra
         public Cluster Build() => new(_host, _port, _user, _password, _socketOptions.ConnectTimeoutMillis);
     }
 
-    public class Cluster
+    public class Cluster : IDisposable
     {
+        private readonly List<Session> _sessions = new();
         private readonly string _host;
         private readonly int _port;
         private readonly string _user;
@@ -159,7 +168,17 @@ namespace Cassandra
                 connection.Dispose();
                 throw new NoHostAvailableException(new Dictionary<IPEndPoint, Exception> { [EndPoint()] = ex });
             }
-            return new Session(connection);
+            var session = new Session(connection);
+            lock (_sessions)
+                _sessions.Add(session);
+            return session;
+        }
+
+        // As with the real driver, shutting the cluster down closes the sessions it opened.
+        public void Dispose()
+        {
+            lock (_sessions)
+                _sessions.ForEach(s => s.Dispose());
         }
 
         private IPEndPoint EndPoint()
@@ -175,15 +194,9 @@ namespace Cassandra
         }
     }
 
-    public interface IStatement
-    {
-    }
-
     public interface ISession : IDisposable
     {
         UdtMappingDefinitions UserDefinedTypes { get; }
-
-        Task ExecuteAsync(IStatement statement);
     }
 
     public abstract class UdtMap
@@ -263,12 +276,6 @@ namespace Cassandra
         }
 
         public UdtMappingDefinitions UserDefinedTypes { get; } = new();
-
-        public Task ExecuteAsync(IStatement statement)
-        {
-            ((CqlCommand)statement).Run(this);
-            return Task.CompletedTask;
-        }
 
         public void Dispose()
         {
@@ -521,7 +528,7 @@ namespace Cassandra.Data.Linq
         }
     }
 
-    public abstract class CqlCommand : IStatement
+    public abstract class CqlCommand
     {
         private readonly ISession _session;
         private readonly string _table;
@@ -538,15 +545,11 @@ namespace Cassandra.Data.Linq
 
         public void Execute() => Run((Session)_session);
 
-        public Task ExecuteAsync()
-        {
-            Execute();
-            return Task.CompletedTask;
-        }
-
         internal void Run(Session session)
         {
-            var sets = _sets.Where(s => _keys.All(k => k.Column != s.Column)).ToList();
+            if (_sets.FirstOrDefault(s => _keys.Any(k => k.Column == s.Column)) is { Column: not null } key)
+                throw new InvalidQueryException($"PRIMARY KEY part {key.Column} found in SET part");
+            var sets = _sets;
             var columns = _keys.Concat(sets).ToList();
             var sql = $"INSERT INTO \"{_table}\" ({string.Join(", ", columns.Select(c => $"\"{c.Column}\""))}) "
                 + $"VALUES ({string.Join(", ", columns.Select((_, i) => "$" + (i + 1)))}) "

@@ -38,6 +38,7 @@ public class ActivityLogTests
         Assert.Equal(("10.0.0.7", "Leeds", "53.8,-1.5"), (v.LocationData.IP, v.LocationData.City, v.LocationData.Loc));
         Assert.Equal(("Suturing", 85f), (Assert.Single(v.AssessmentData).QuizName, v.AssessmentData[0].ScorePercent));
         Assert.Equal(("Scrub in", "Done"), (Assert.Single(v.TaskData).TaskName, v.TaskData[0].TaskStatus));
+        Assert.Equal((2.5f, "Quest Pro", 0.75f, 0.25f), (v.FPSDrop, v.VRDeviceModel, v.TaskCompletionRate, v.TaskSkipRate));
         Assert.All(entries, e => Assert.Equal("S", hub.LocalEntry(e.SyncActivityLogID).Status));
         Assert.DoesNotContain("[Error]", hub.Log);
     }
@@ -180,7 +181,7 @@ public class ActivityLogTests
         db.GetCollection<VRAnalytics>("VRAnalytics").Insert(new VRAnalytics
         {
             VRAnalyticsLogID = ids.V, ClientID = Hub.ClientID, UserPin = pin, ModuleId = ModuleID.ToString(), PracticalId = PracticalID.ToString(),
-            DeviceModel = "Quest 3", DeviceName = "Headset 2", SessionDuration = 600, EngagementTime = 540, IsModuleCompleted = true,
+            DeviceModel = "Quest 3", DeviceName = "Headset 2", FpsDrop = 2.5f, VrDeviceModel = "Quest Pro", TaskCompletionRate = 0.75f, TaskSkipRate = 0.25f, SessionDuration = 600, EngagementTime = 540, IsModuleCompleted = true,
             StartTime = Start, EndTime = Start.AddMinutes(10), CreatedOn = Start,
             CrashReportData = { new Local.CrashData { LogType = "Exception", Message = "Null hand", StackTrace = "at Grab()", Time = "09:03", SceneName = "Theatre" } },
             LocationData = new Local.LocationData { Ip = "10.0.0.7", City = "Leeds", Loc = "53.8,-1.5" },

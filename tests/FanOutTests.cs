@@ -66,4 +66,19 @@ public class FanOutTests
         Assert.Equal("P", Assert.Single(logs, l => l.MachineID == "MACHINE-C").Status);
         Assert.All(Cloud.Rows<ClientMachines>("SELECT * FROM client_machines"), m => Assert.True(m.LastSyncedOn > yesterday.AddHours(1)));
     }
+
+    [Fact]
+    public async Task A_fan_out_that_fails_is_logged()
+    {
+        // No local client: the run takes the client id from the change, but finds no machines to copy it to.
+        using var hub = new Hub();
+        var userID = Guid.NewGuid().ToString();
+        hub.Local(db => db.GetCollection<User>("User").Insert(new User { UserId = userID, ClientId = Hub.ClientID.ToString(), UserName = "tech" }));
+        var change = hub.AddPending("User", userID);
+
+        await hub.Sync();
+
+        Assert.Equal("S", hub.LocalEntry(change.SyncActivityLogID).Status);
+        Assert.Contains("NullReferenceException", hub.Log);
+    }
 }

@@ -70,10 +70,10 @@ public sealed class Hub : IDisposable
     public string ModuleImages => Path.Combine(Dir, "data", "SylaTorHub", "Assets", "Images", "Modules");
     public string PackageImages => Path.Combine(Dir, "data", "SylaTorHub", "Assets", "Images", "Packages");
 
-    public Task Sync(string connectivityUrl = Online)
+    public Task Sync(string connectivityUrl = Online, string storage = "UseDevelopmentStorage=true")
     {
         var service = new DataSynchronizerService(NullLogger<DataSynchronizerService>.Instance, Settings, Dir, Shared,
-            "UseDevelopmentStorage=true", connectivityUrl);
+            storage, connectivityUrl);
         return service.SyncData();
     }
 

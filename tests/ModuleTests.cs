@@ -153,6 +153,40 @@ public class ModuleTests
         Assert.Equal("S", Cloud.Status(row));
     }
 
+    [Fact]
+    public async Task An_image_download_cut_off_partway_leaves_no_image_to_be_trusted_later()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        WriteRow(first, "Knots", 1);
+        License(Hub.ClientID.ToString());
+        hub.AddCloudPending("module_practicals", moduleID.ToString());
+        // A blob endpoint whose connection drops after the first bytes of every image.
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var endpoint = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/devstoreaccount1/";
+        port.Stop();
+        using var storage = new System.Net.HttpListener { Prefixes = { endpoint } };
+        storage.Start();
+        _ = Task.Run(async () =>
+        {
+            while (storage.IsListening)
+            {
+                var context = await storage.GetContextAsync();
+                context.Response.ContentLength64 = 4096;
+                if (context.Request.HttpMethod == "HEAD") { context.Response.Close(); continue; }
+                context.Response.OutputStream.Write(new byte[100]);
+                context.Response.Abort();
+            }
+        });
+
+        await hub.Sync(storage: "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=" +
+            "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=" + endpoint);
+
+        Assert.Equal("Surgery Basics", LocalModule(hub).Title);
+        Assert.False(File.Exists(ImagePath(hub)));
+    }
+
     private static Guid Id(char lead) => Guid.Parse(lead + Guid.NewGuid().ToString()[1..]);
 
     private void WriteRow(Guid practicalID, string practicalTitle, int order, Guid? creator = null, string title = "Surgery Basics", Guid? module = null) =>

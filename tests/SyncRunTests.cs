@@ -62,6 +62,48 @@ public class SyncRunTests
     }
 
     [Fact]
+    public async Task Writes_the_cloud_refuses_leave_their_entries_pending_and_are_logged()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID, "MACHINE-B");
+        Cloud.Write(new ClientMachines { ClientID = Hub.ClientID.ToString(), MachineID = hub.MachineID, IsActive = true, LastSyncedOn = DateTime.Now.AddDays(-1) });
+        Guid userID = Guid.NewGuid(), vrID = Guid.NewGuid(), pushedLogID = Guid.NewGuid(), pulledLogID = Guid.NewGuid();
+        Cloud.Write(new Users { UserID = userID, UserName = "tech" });
+        Cloud.Write(new UserLog { LogID = pulledLogID, ClientID = Hub.ClientID, UserID = userID, MachineID = "MACHINE-B", Action = "Login", CreatedOn = DateTime.Now });
+        hub.Local(db =>
+        {
+            db.GetCollection<User>("User").Insert(new User { UserId = userID.ToString(), ClientId = Hub.ClientID.ToString(), UserName = "tech" });
+            db.GetCollection<VRAnalytics>("VRAnalytics").Insert(new VRAnalytics { VRAnalyticsLogID = vrID, ClientID = Hub.ClientID, UserPin = 4321 });
+            db.GetCollection<UserActivityLog>("UserActivityLog").Insert(new UserActivityLog
+            {
+                UserActivityLogID = pushedLogID, ClientID = Hub.ClientID.ToString(), UserID = userID.ToString(), MachineID = hub.MachineID, Action = "Logout"
+            });
+        });
+        // The users row exists (update), the clients and log_unity rows don't (insert).
+        var refused = new[] { hub.AddPending("User", userID.ToString()), hub.AddPending("Client", Hub.ClientID.ToString()), hub.AddPending("VRAnalytics", vrID.ToString()) };
+        var stored = hub.AddPending("UserActivityLog", pushedLogID.ToString());
+        var pulled = hub.AddCloudPending("log_users", pulledLogID.ToString());
+        const string tables = "users, clients, log_unity, log_sync, client_machines";
+        Cloud.Execute($"REVOKE INSERT, UPDATE ON {tables} FROM hubsync");
+        try
+        {
+            await hub.Sync();
+        }
+        finally
+        {
+            Cloud.Execute($"GRANT INSERT, UPDATE ON {tables} TO hubsync");
+        }
+
+        Assert.All(refused, e => Assert.Equal("P", hub.LocalEntry(e.SyncActivityLogID).Status));
+        Assert.Equal("S", hub.LocalEntry(stored.SyncActivityLogID).Status);
+        // Its log_sync copies, the pulled row's status and the machine's last sync are refused too.
+        Assert.Contains(stored.SyncActivityLogID.ToString(), hub.Log);
+        Assert.Contains(pulled.LogID.ToString(), hub.Log);
+        Assert.Equal("P", Cloud.Status(pulled));
+        Assert.DoesNotContain("Synchronization Completed", hub.Log);
+    }
+
+    [Fact]
     public async Task Empty_config_database_logs_the_error_and_moves_nothing()
     {
         using var hub = new Hub(config: false);

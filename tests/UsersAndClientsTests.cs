@@ -179,6 +179,22 @@ public class UsersAndClientsTests
     }
 
     [Fact]
+    public async Task A_client_users_row_for_a_user_not_held_locally_creates_the_user()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        var userID = Guid.NewGuid();
+        Cloud.Write(new ClientUsers { ClientID = Hub.ClientID, UserID = userID, UserPin = "2468", Speciality = "Surgery", YearBatch = "2024" });
+        var row = hub.AddCloudPending("client_users", userID.ToString());
+
+        await hub.Sync();
+
+        var user = Assert.Single(hub.Local(db => db.GetCollection<User>("User").FindAll().ToList()));
+        Assert.Equal((userID.ToString(), Hub.ClientID.ToString(), "2468", "Surgery", "2024"), (user.UserId, user.ClientId, user.Pin, user.Speciality, user.YearBatch));
+        Assert.Equal("S", Cloud.Status(row));
+    }
+
+    [Fact]
     public async Task Cloud_clients_rows_create_then_update_the_local_client_with_its_machines()
     {
         using var hub = new Hub();

@@ -122,11 +122,11 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
                     return false;
                 }
 
-                // Download the file
-                using var fileStream = File.Create(localPath);
-                // File.Create truncates any existing file first, so a download that fails partway
-                // leaves a partial .jpg. The next call then finds that file and skips it.
-                await blobClient.DownloadToAsync(fileStream);
+                // Download the file. It takes its .jpg name only once whole, so a download that
+                // fails partway leaves no .jpg for the next call to find and skip.
+                using (var fileStream = File.Create(localPath + ".part"))
+                    await blobClient.DownloadToAsync(fileStream);
+                File.Move(localPath + ".part", localPath, true);
                 Console.WriteLine($"Downloaded: {moduleId}.jpg");
                 return true;
             }
@@ -164,9 +164,10 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
                     return false;
                 }
 
-                // Download the file
-                using var fileStream = File.Create(localPath);
-                await blobClient.DownloadToAsync(fileStream);
+                // Download the file, as for modules
+                using (var fileStream = File.Create(localPath + ".part"))
+                    await blobClient.DownloadToAsync(fileStream);
+                File.Move(localPath + ".part", localPath, true);
                 Console.WriteLine($"Downloaded: {packageId}.jpg");
                 return true;
             }

@@ -16,11 +16,6 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
 
         private readonly Dictionary<LogTargets, object> _logTargets;
         private SerilogAdapter _serilogAdapter;
-        /// <summary>
-        /// This is a shared instance field that each Log call rebuilds before writing, so calls
-        /// made at the same time from different threads can write each other's text.
-        /// </summary>
-        private string _message = "";
         private string _appPath = "";
 
         public LoggingService(string appPath)
@@ -35,27 +30,27 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
 
         public void LogMessage(string methodName, string message)
         {
-            _message = "MethodName : " + methodName + " ,";
-            _message = _message + "Message : " + message + " ";
-            _serilogAdapter.WriteInformation(_message);
+            var text = "MethodName : " + methodName + " ,";
+            text = text + "Message : " + message + " ";
+            _serilogAdapter.WriteInformation(text);
         }
         /// <summary>
         /// Records only the log id and method name. The text of the message is not included.
         /// </summary>
         public void LogInformation(string methodName, Guid id)
         {
-            _message = $"LogID : {id} , ";
-            _message = _message + "MethodName : " + methodName + " ";
-            _serilogAdapter.WriteInformation(_message);
+            var text = $"LogID : {id} , ";
+            text = text + "MethodName : " + methodName + " ";
+            _serilogAdapter.WriteInformation(text);
         }
 
         public void LogError(string methodName, Guid id, Exception exception)
         {
-            _message = $"LogID : {id} , ";
-            _message = _message + "MethodName : " + methodName + " ";
+            var text = $"LogID : {id} , ";
+            text = text + "MethodName : " + methodName + " ";
             // Uses a null-conditional call here while the other methods do not. In practice the
             // adapter is always set in the constructor.
-            _serilogAdapter?.WriteError(_message, exception);
+            _serilogAdapter?.WriteError(text, exception);
         }
     }
 }

@@ -92,19 +92,22 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                         });
                     }
                 }
-                // FPS drop, VR device model, task rates and CreatedOn are not copied in this
-                // direction.
+                // CreatedOn is not copied in this direction.
                 UnityLog unityLog = new UnityLog()
                 {
                     LogID = source.VRAnalyticsLogID,
                     ClientID = source.ClientID,
                     UserPIN = Convert.ToString(source.UserPin),
                     PracticalID = source.PracticalId,
+                    FPSDrop = source.FpsDrop,
                     DeviceModel = source.DeviceModel,
                     DeviceName = source.DeviceName,
+                    VRDeviceModel = source.VrDeviceModel,
                     SessionDuration = source.SessionDuration,
                     EngagementTime = source.EngagementTime,
                     IsModuleCompleted = source.IsModuleCompleted,
+                    TaskCompletionRate = source.TaskCompletionRate,
+                    TaskSkipRate = source.TaskSkipRate,
                     ModuleID = source.ModuleId,
                     CrashReportData = crashReports,
                     LocationData = locationData,

@@ -49,7 +49,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     Title = item.Title
                 };
                 var insertQuery = table.Insert(newItem);
-                insertQuery.ExecuteAsync();
+                insertQuery.Execute();
             }
             catch (Exception ex)
             {
@@ -67,11 +67,10 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 var updateQuery = table.Where(c => c.AreaID == item.AreaID)
                     .Select(u => new Area
                     {
-                        AreaID = u.AreaID,
-                        Specialities = u.Specialities,
-                        Title = u.Title
+                        Specialities = item.Specialities,
+                        Title = item.Title
                     }).Update();
-                _session.ExecuteAsync(updateQuery);
+                updateQuery.Execute();
             }
             catch (Exception ex)
             {

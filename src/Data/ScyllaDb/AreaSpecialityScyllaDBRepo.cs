@@ -74,7 +74,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     SpecialityName = item.SpecialityName,
                 };
                 var insertQuery = table.Insert(newItem);
-                insertQuery.ExecuteAsync();
+                insertQuery.Execute();
             }
             catch (Exception ex)
             {
@@ -92,12 +92,10 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 var updateQuery = table.Where(c => c.AreaID == item.AreaID && c.SpecialityID == item.SpecialityID)
                     .Select(u => new AreaSpeciality
                     {
-                        AreaID = u.AreaID,
-                        AreaName = u.AreaName,
-                        SpecialityID = u.SpecialityID,
-                        SpecialityName = u.SpecialityName,
+                        AreaName = item.AreaName,
+                        SpecialityName = item.SpecialityName,
                     }).Update();
-                _session.ExecuteAsync(updateQuery);
+                updateQuery.Execute();
             }
             catch (Exception ex)
             {

@@ -57,7 +57,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 LastSyncedOn= item.LastSyncedOn
             };
             var insertQuery = table.Insert(newItem);
-            insertQuery.ExecuteAsync();
+            insertQuery.Execute();
         }
 
         public void Update(ClientMachines item)
@@ -74,7 +74,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                         IsActive = item.IsActive,
                         LastSyncedOn = item.LastSyncedOn
                     }).Update();
-                _session.ExecuteAsync(updateQuery);
+                updateQuery.Execute();
             }
             catch (Exception ex)
             {

@@ -55,7 +55,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     ModuleID = item.ModuleID
                 };
                 var insertQuery = table.Insert(newItem);
-                insertQuery.ExecuteAsync();
+                insertQuery.Execute();
             }
             catch (NoHostAvailableException noHostEx)
             {
@@ -65,6 +65,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
                     Console.WriteLine($"Host {error.Key} error: {error.Value.Message}");
                 }
+                throw;
             }
             catch (Exception ex)
             {

@@ -58,7 +58,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     CreatedOn=DateTime.Now
                 };
                 var insertQuery = table.Insert(newItem);
-                insertQuery.ExecuteAsync();
+                insertQuery.Execute();
             }
             catch (NoHostAvailableException noHostEx)
             {
@@ -68,6 +68,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
                     Console.WriteLine($"Host {error.Key} error: {error.Value.Message}");
                 }
+                throw;
             }
             catch (Exception ex)
             {

@@ -97,7 +97,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     UpdatedOn = item.UpdatedOn
                 };
                 var insertQuery = table.Insert(newItem);
-                insertQuery.ExecuteAsync();
+                insertQuery.Execute();
             }
             catch (NoHostAvailableException noHostEx)
             {
@@ -107,6 +107,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
                     Console.WriteLine($"Host {error.Key} error: {error.Value.Message}");
                 }
+                throw;
             }
             catch (Exception ex)
             {
@@ -137,7 +138,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                         UpdatedBy = item.UpdatedBy,
                         UpdatedOn = item.UpdatedOn
                     }).Update();
-                _session.ExecuteAsync(updateQuery);
+                updateQuery.Execute();
             }
             catch (Exception ex)
             {

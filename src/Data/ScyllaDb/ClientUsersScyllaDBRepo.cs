@@ -60,9 +60,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     Speciality = item.Speciality,
                     YearBatch = item.YearBatch,
                 };
-                // The insert task is not awaited, so the method returns before the write finishes
-                // and its failures do not reach these catch blocks.
-                table.Insert(obj).ExecuteAsync();
+                table.Insert(obj).Execute();
             }
             catch (NoHostAvailableException ex)
             {
@@ -72,6 +70,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
                     Console.WriteLine($"Host {error.Key} error: {error.Value.Message}");
                 }
+                throw;
             }
             catch (Exception ex)
             {
@@ -90,16 +89,12 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     .Where(c => c.ClientID == item.ClientID && c.UserID == item.UserID)
                     .Select(u => new ClientUsers
                     {
-                        ClientID = item.ClientID,
-                        UserID = item.UserID,
                         UserPin = item.UserPin,
                         Speciality = item.Speciality,
                         YearBatch = item.YearBatch,
                     })
                     .Update();
-            // The update is started and not awaited, so callers cannot tell when it completes or
-            // whether it failed.
-            _session.ExecuteAsync(cqlUpdate);
+            cqlUpdate.Execute();
 
         }
     }

@@ -56,9 +56,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 StorageConnectionString = item.StorageConnectionString,
                 ModuleInstallationPath=item.ModuleInstallationPath,
             };
-            // The insert task is not awaited, so the write may still be pending, and its errors go
-            // unobserved, when the method returns.
-            table.Insert(obj).ExecuteAsync();
+            table.Insert(obj).Execute();
         }
 
         public void Update(ConfigurationSettings item)
@@ -70,15 +68,13 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     .Where(c => c.ClientID == item.ClientID)
                     .Select(u => new ConfigurationSettings
                     {
-                        ClientID = item.ClientID,
                         BlobStorageName = item.BlobStorageName,
                         BlobContainerName = item.BlobContainerName,
                         StorageConnectionString = item.StorageConnectionString,
                         ModuleInstallationPath = item.ModuleInstallationPath,
                     })
                     .Update();
-            // The update task is not awaited, so failures are not reported to the caller.
-            _session.ExecuteAsync(cqlUpdate);
+            cqlUpdate.Execute();
 
         }
     }

@@ -101,9 +101,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     UpdatedBy = item.UpdatedBy,
                     UpdatedOn = item.UpdatedOn,
                 };
-                // The insert task is not awaited, so write failures are never caught here and the
-                // rethrow only covers building the statement.
-                table.Insert(obj).ExecuteAsync();
+                table.Insert(obj).Execute();
             }
             catch (Exception ex)
             {
@@ -126,8 +124,6 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     .Select(u => new ModulePracticals
                     {
                         // Assign values to the properties of the obj instance
-                        ModuleID = item.ModuleID,
-                        PracticalID = item.PracticalID,
                         BuildInfo = item.BuildInfo,
                         CreatedBy = item.CreatedBy,
                         CreatedOn = item.CreatedOn,
@@ -144,9 +140,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                         UpdatedBy = item.UpdatedBy,
                         UpdatedOn = item.UpdatedOn,
                     }).Update();
-                // The update task is not awaited, so the try block sees only errors raised while
-                // the statement is built.
-                _session.ExecuteAsync(cqlUpdate);
+                cqlUpdate.Execute();
             }
             catch (Exception ex)
             {

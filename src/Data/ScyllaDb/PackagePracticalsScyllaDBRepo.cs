@@ -93,8 +93,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     UpdatedBy = item.UpdatedBy,
                     UpdatedOn = item.UpdatedOn,
                 };
-                // The insert task is not awaited, so a failed write is not reported to the caller.
-                table.Insert(obj).ExecuteAsync();
+                table.Insert(obj).Execute();
             }
             catch (Exception ex)
             {
@@ -115,9 +114,6 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                    .Select(u => new PackagePracticals
                    {
                        // Assign values to the properties of the obj instance
-                       PackageID = item.PackageID,
-                       TopicID = item.TopicID,
-                       PracticalID = item.PracticalID,
                        CreatedBy = item.CreatedBy,
                        CreatedOn = item.CreatedOn,
                        Description = item.Description,
@@ -135,9 +131,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                        UpdatedBy = item.UpdatedBy,
                        UpdatedOn = item.UpdatedOn,
                 }).Update();
-                // The update task is not awaited, so the caller has no completion signal and the
-                // catch sees no write errors.
-                _session.ExecuteAsync(cqlUpdate);
+                cqlUpdate.Execute();
             }
             catch (Exception ex)
             {

@@ -62,8 +62,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     FormattedDuration = item.FormattedDuration,
                     CreatedOn = item.CreatedOn,
                 };
-                // Unlike the other repositories, this insert blocks with Execute, so write errors
-                // do reach the catch block and are rethrown.
+                // The insert blocks with Execute, so write errors reach the catch block and are
+                // rethrown.
                 table.Insert(obj).Execute();
             }
             catch (Exception ex)
@@ -83,7 +83,6 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     .Where(p => p.LogID == item.LogID)
                     .Select(u => new PracticalLog
                     {
-                        LogID = item.LogID,
                         LoggedInUser = item.LoggedInUser,
                         PracticalUser = item.PracticalUser,
                         PracticalID = item.PracticalID,
@@ -98,8 +97,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                         CreatedOn = item.CreatedOn,
                     })
                     .Update();
-            // The update task is not awaited, so its failures go unobserved.
-            _session.ExecuteAsync(cqlUpdate);
+            cqlUpdate.Execute();
 
         }
 

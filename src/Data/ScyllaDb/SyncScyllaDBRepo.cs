@@ -81,7 +81,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 SyncedOn = item.SyncedOn
             };
 
-            table.Insert(logSyncDetails).ExecuteAsync();
+            table.Insert(logSyncDetails).Execute();
         }
 
         public void Update(LogSync item)
@@ -93,7 +93,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             var statement = table.Where(c => c.LogID == item.LogID)
                 .Select(u => new LogSync { SyncedOn = DateTime.Now, Status = "S"})
                 .Update();
-            _session.ExecuteAsync(statement);
+            statement.Execute();
         }
     }
 

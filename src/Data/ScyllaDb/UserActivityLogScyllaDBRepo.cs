@@ -72,7 +72,6 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             var statement = table.Where(u => u.LogID == item.LogID)
                 .Select(u => new UserLog
                 {
-                    LogID = item.LogID,
                     ClientID = item.ClientID,
                     UserID = item.UserID,
                     ModuleID = item.ModuleID,
@@ -81,7 +80,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     CreatedOn = item.CreatedOn
                 })
                 .Update();
-            _session.ExecuteAsync(statement);
+            statement.Execute();
         }
 
 

@@ -94,7 +94,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     IsUserGuide = item.IsUserGuide
 
                 };
-                table.Insert(userDetails).ExecuteAsync();
+                table.Insert(userDetails).Execute();
             }
              catch( NoHostAvailableException ex)
              {
@@ -103,6 +103,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
                     Console.WriteLine($"Host {kvp.Key} error: {kvp.Value.Message}");
                 }
+                throw;
             }
             catch (Exception e)
             {
@@ -141,7 +142,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     IsUserGuide = item.IsUserGuide
                 })
                 .Update();
-            _session.ExecuteAsync(statement);
+            statement.Execute();
         }
     }
 }

@@ -67,7 +67,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             return result;
         }
 
-        public async void Insert(UnityLog item)
+        public void Insert(UnityLog item)
         {
             try
             {
@@ -114,6 +114,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                 {
                     Console.WriteLine($"Host {kvp.Key} error: {kvp.Value.Message}");
                 }
+                throw;
             }
         }
 
@@ -125,7 +126,6 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             var statement = table.Where(u => u.LogID == item.LogID)
                 .Select(u => new UnityLog
                 {
-                    LogID = item.LogID,
                     ClientID = item.ClientID,
                     UserPIN = item.UserPIN,
                     ModuleID = item.ModuleID,
@@ -147,7 +147,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     TaskData = item.TaskData
                 })
                 .Update();
-            _session.ExecuteAsync(statement);
+            statement.Execute();
         }
 
         /// <summary>
