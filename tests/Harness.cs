@@ -210,3 +210,35 @@ public static class Cloud
         new SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb.PackagePracticalsScyllaDBRepo(session);
     }
 }
+
+/// <summary>A blob endpoint whose connection drops after the first bytes of every blob.</summary>
+public sealed class CutOffStorage : IDisposable
+{
+    private readonly System.Net.HttpListener listener = new();
+    public readonly string ConnectionString;
+
+    public CutOffStorage()
+    {
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var endpoint = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/devstoreaccount1/";
+        port.Stop();
+        listener.Prefixes.Add(endpoint);
+        listener.Start();
+        ConnectionString = "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=" +
+            "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=" + endpoint;
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                context.Response.ContentLength64 = 4096;
+                if (context.Request.HttpMethod == "HEAD") { context.Response.Close(); continue; }
+                context.Response.OutputStream.Write(new byte[100]);
+                context.Response.Abort();
+            }
+        });
+    }
+
+    public void Dispose() => listener.Close();
+}

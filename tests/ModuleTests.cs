@@ -161,27 +161,9 @@ public class ModuleTests
         WriteRow(first, "Knots", 1);
         License(Hub.ClientID.ToString());
         hub.AddCloudPending("module_practicals", moduleID.ToString());
-        // A blob endpoint whose connection drops after the first bytes of every image.
-        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        port.Start();
-        var endpoint = $"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/devstoreaccount1/";
-        port.Stop();
-        using var storage = new System.Net.HttpListener { Prefixes = { endpoint } };
-        storage.Start();
-        _ = Task.Run(async () =>
-        {
-            while (storage.IsListening)
-            {
-                var context = await storage.GetContextAsync();
-                context.Response.ContentLength64 = 4096;
-                if (context.Request.HttpMethod == "HEAD") { context.Response.Close(); continue; }
-                context.Response.OutputStream.Write(new byte[100]);
-                context.Response.Abort();
-            }
-        });
+        using var storage = new CutOffStorage();
 
-        await hub.Sync(storage: "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=" +
-            "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=" + endpoint);
+        await hub.Sync(storage: storage.ConnectionString);
 
         Assert.Equal("Surgery Basics", LocalModule(hub).Title);
         Assert.False(File.Exists(ImagePath(hub)));

@@ -116,6 +116,22 @@ public class PackageTests
         Assert.Equal("S", Cloud.Status(row));
     }
 
+    [Fact]
+    public async Task An_image_download_cut_off_partway_leaves_no_image_to_be_trusted_later()
+    {
+        using var hub = new Hub();
+        hub.AddClient(hub.MachineID);
+        Cloud.Write(new ClientPackages { ClientID = Hub.ClientID.ToString(), PackageID = package });
+        AddPractical(Guid.NewGuid(), "Basics", 1, "Suturing", 1);
+        hub.AddCloudPending("package_practicals", package.ToString());
+        using var storage = new CutOffStorage();
+
+        await hub.Sync(storage: storage.ConnectionString);
+
+        Assert.Equal("Anatomy Pack", hub.LocalOne<Package>("Package", _ => true).Title);
+        Assert.False(File.Exists(Path.Combine(hub.PackageImages, $"{package}.jpg")));
+    }
+
     // One package_practicals row (of this test's package unless another is named), and its
     // module_practicals row unless module is false; returns the practical's id.
     private Guid AddPractical(Guid topic, string topicTitle, int topicOrder, string title, int order, params Folder[] path) =>

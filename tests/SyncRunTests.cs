@@ -67,20 +67,25 @@ public class SyncRunTests
         using var hub = new Hub();
         hub.AddClient(hub.MachineID, "MACHINE-B");
         Cloud.Write(new ClientMachines { ClientID = Hub.ClientID.ToString(), MachineID = hub.MachineID, IsActive = true, LastSyncedOn = DateTime.Now.AddDays(-1) });
-        Guid userID = Guid.NewGuid(), vrID = Guid.NewGuid(), pushedLogID = Guid.NewGuid(), pulledLogID = Guid.NewGuid();
+        Guid userID = Guid.NewGuid(), newUserID = Guid.NewGuid(), vrID = Guid.NewGuid(), pushedLogID = Guid.NewGuid(), pulledLogID = Guid.NewGuid();
         Cloud.Write(new Users { UserID = userID, UserName = "tech" });
         Cloud.Write(new UserLog { LogID = pulledLogID, ClientID = Hub.ClientID, UserID = userID, MachineID = "MACHINE-B", Action = "Login", CreatedOn = DateTime.Now });
         hub.Local(db =>
         {
             db.GetCollection<User>("User").Insert(new User { UserId = userID.ToString(), ClientId = Hub.ClientID.ToString(), UserName = "tech" });
+            db.GetCollection<User>("User").Insert(new User { UserId = newUserID.ToString(), ClientId = Hub.ClientID.ToString(), UserName = "nurse" });
             db.GetCollection<VRAnalytics>("VRAnalytics").Insert(new VRAnalytics { VRAnalyticsLogID = vrID, ClientID = Hub.ClientID, UserPin = 4321 });
             db.GetCollection<UserActivityLog>("UserActivityLog").Insert(new UserActivityLog
             {
                 UserActivityLogID = pushedLogID, ClientID = Hub.ClientID.ToString(), UserID = userID.ToString(), MachineID = hub.MachineID, Action = "Logout"
             });
         });
-        // The users row exists (update), the clients and log_unity rows don't (insert).
-        var refused = new[] { hub.AddPending("User", userID.ToString()), hub.AddPending("Client", Hub.ClientID.ToString()), hub.AddPending("VRAnalytics", vrID.ToString()) };
+        // One users row exists (update); the other, the clients and log_unity rows don't (insert).
+        var refused = new[]
+        {
+            hub.AddPending("User", userID.ToString()), hub.AddPending("User", newUserID.ToString()),
+            hub.AddPending("Client", Hub.ClientID.ToString()), hub.AddPending("VRAnalytics", vrID.ToString())
+        };
         var stored = hub.AddPending("UserActivityLog", pushedLogID.ToString());
         var pulled = hub.AddCloudPending("log_users", pulledLogID.ToString());
         const string tables = "users, clients, log_unity, log_sync, client_machines";
