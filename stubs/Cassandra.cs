@@ -549,12 +549,11 @@ namespace Cassandra.Data.Linq
         {
             if (_sets.FirstOrDefault(s => _keys.Any(k => k.Column == s.Column)) is { Column: not null } key)
                 throw new InvalidQueryException($"PRIMARY KEY part {key.Column} found in SET part");
-            var sets = _sets;
-            var columns = _keys.Concat(sets).ToList();
+            var columns = _keys.Concat(_sets).ToList();
             var sql = $"INSERT INTO \"{_table}\" ({string.Join(", ", columns.Select(c => $"\"{c.Column}\""))}) "
                 + $"VALUES ({string.Join(", ", columns.Select((_, i) => "$" + (i + 1)))}) "
                 + $"ON CONFLICT ON CONSTRAINT \"{_table}_pkey\" DO "
-                + (sets.Count == 0 ? "NOTHING" : "UPDATE SET " + string.Join(", ", sets.Select(s => $"\"{s.Column}\" = EXCLUDED.\"{s.Column}\"")));
+                + (_sets.Count == 0 ? "NOTHING" : "UPDATE SET " + string.Join(", ", _sets.Select(s => $"\"{s.Column}\" = EXCLUDED.\"{s.Column}\"")));
             session.Execute(sql, columns.Select(c => c.Value));
         }
     }
