@@ -606,10 +606,10 @@ public class DataSynchronizerService : BackgroundService
                 return repository.GetObject(syncActivityLog.EntityID);
             });
             IRepository<UnityLog> scyllaRepo = new VRAnalyticsScyllaDBRepo(_session);
-            var scyllaUserData = scyllaRepo.GetObject(syncActivityLog.EntityID);
+            var vrAnalyticsData = scyllaRepo.GetObject(syncActivityLog.EntityID);
             IDataTransformer<VRAnalytics, UnityLog> service = new VRAnalyticsLiteToScylla(_session);
             var transformedVRAnalytics = service.Transform(vrAnalytics, syncActivityLog.ModifiedChanges);
-            if (scyllaUserData == null)
+            if (vrAnalyticsData == null)
             {
                 tasks.Add(InsertVRAnalyticsItemAsync(transformedVRAnalytics, syncActivityLog));
             }
@@ -837,8 +837,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Client> scyllaRepo = new ClientLiteDBRepo(db);
-                scyllaRepo.Insert(client);
+                IRepository<Client> repository = new ClientLiteDBRepo(db);
+                repository.Insert(client);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -853,8 +853,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Client> scyllaRepo = new ClientLiteDBRepo(db);
-                scyllaRepo.Update(client);
+                IRepository<Client> repository = new ClientLiteDBRepo(db);
+                repository.Update(client);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -878,12 +878,12 @@ public class DataSynchronizerService : BackgroundService
             var user = scyllaRepo.GetObject(syncActivityLog.EntityID);
             IDataTransformer<Users, User> service = new UserScyllaToLite(_session, _sharedDbService);
             var userData = service.Transform(user, syncActivityLog.ModifiedChanges);
-            var client = await _sharedDbService.ExecuteAsync(db =>
+            var localUser = await _sharedDbService.ExecuteAsync(db =>
             {
                 IRepository<User> repository = new UserLiteDBRepository(db);
                 return repository.GetObject(syncActivityLog.EntityID);
             });
-            if (client == null)
+            if (localUser == null)
             {
                 await InsertUserToLiteDbAsync(userData, syncActivityLog);
             }
@@ -901,8 +901,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<User> scyllaRepo = new UserLiteDBRepository(db);
-                scyllaRepo.Insert(user);
+                IRepository<User> repository = new UserLiteDBRepository(db);
+                repository.Insert(user);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -917,8 +917,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<User> scyllaRepo = new UserLiteDBRepository(db);
-                scyllaRepo.Update(user);
+                IRepository<User> repository = new UserLiteDBRepository(db);
+                repository.Update(user);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -939,15 +939,15 @@ public class DataSynchronizerService : BackgroundService
                 .Build();
             _session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
             var scyllaRepo = new ClientUsersScyllaDBRepo(_session);
-            var user = scyllaRepo.GetObject(syncActivityLog.EntityID);
+            var clientUser = scyllaRepo.GetObject(syncActivityLog.EntityID);
             IDataTransformer<ClientUsers, User> service = new ClientUsersScyllaToLite(_sharedDbService);
-            var userData = service.Transform(user, syncActivityLog.ModifiedChanges);
-            var client = await _sharedDbService.ExecuteAsync(db =>
+            var userData = service.Transform(clientUser, syncActivityLog.ModifiedChanges);
+            var localUser = await _sharedDbService.ExecuteAsync(db =>
             {
                 IRepository<User> repository = new UserLiteDBRepository(db);
                 return repository.GetObject(syncActivityLog.EntityID);
             });
-            if (client == null)
+            if (localUser == null)
             {
                 await InsertClientUsersToLiteDbAsync(userData, syncActivityLog);
             }
@@ -965,8 +965,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<User> scyllaRepo = new UserLiteDBRepository(db);
-                scyllaRepo.Insert(user);
+                IRepository<User> repository = new UserLiteDBRepository(db);
+                repository.Insert(user);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -981,8 +981,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<User> scyllaRepo = new UserLiteDBRepository(db);
-                scyllaRepo.Update(user);
+                IRepository<User> repository = new UserLiteDBRepository(db);
+                repository.Update(user);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -1060,14 +1060,14 @@ public class DataSynchronizerService : BackgroundService
                 });
             }
 
-            var user = await _sharedDbService.ExecuteAsync(db =>
+            var log = await _sharedDbService.ExecuteAsync(db =>
             {
                 IRepository<VRAnalytics> repository = new VRAnalyticsLiteDBRepo(db);
                 return repository.GetObject(syncActivityLog.EntityID);
             });
             // Only missing rows are inserted. A log row that already exists locally is left
             // unchanged, and its sync entry is not updated.
-            if (user == null)
+            if (log == null)
             {
                 await InsertVRAnalyticsToLiteDbAsync(vrAnalyticsData, syncActivityLog);
             }
@@ -1084,8 +1084,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<VRAnalytics> scyllaRepo = new VRAnalyticsLiteDBRepo(db);
-                scyllaRepo.Insert(vrAnalytics);
+                IRepository<VRAnalytics> repository = new VRAnalyticsLiteDBRepo(db);
+                repository.Insert(vrAnalytics);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -1106,16 +1106,16 @@ public class DataSynchronizerService : BackgroundService
                 .Build();
             _session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
             var scyllaRepo = new UserActivityLogScyllaDBRepo(_session);
-            var user = scyllaRepo.GetObject(syncActivityLog.EntityID);
+            var userActivityLog = scyllaRepo.GetObject(syncActivityLog.EntityID);
             var userActivityLogData = new UserActivityLog
             {
-                UserActivityLogID = user.LogID!,
-                ClientID = Convert.ToString(user.ClientID)!,
-                UserID = Convert.ToString(user.UserID)!,
-                Action = user.Action!,
-                MachineID = user.MachineID!,
-                ModuleID = Convert.ToString(user.ModuleID),
-                CreatedOn = user.CreatedOn
+                UserActivityLogID = userActivityLog.LogID!,
+                ClientID = Convert.ToString(userActivityLog.ClientID)!,
+                UserID = Convert.ToString(userActivityLog.UserID)!,
+                Action = userActivityLog.Action!,
+                MachineID = userActivityLog.MachineID!,
+                ModuleID = Convert.ToString(userActivityLog.ModuleID),
+                CreatedOn = userActivityLog.CreatedOn
             };
             var log = await _sharedDbService.ExecuteAsync(db =>
             {
@@ -1140,8 +1140,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<UserActivityLog> scyllaRepo = new UserActivityLogLiteDBRepo(db);
-                scyllaRepo.Insert(userActivityLog);
+                IRepository<UserActivityLog> repository = new UserActivityLogLiteDBRepo(db);
+                repository.Insert(userActivityLog);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -1200,8 +1200,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<PracticalActivityLog> scyllaRepo = new PracticalActivityLogLiteDBRepo(db);
-                scyllaRepo.Insert(practicalActivityLog);
+                IRepository<PracticalActivityLog> repository = new PracticalActivityLogLiteDBRepo(db);
+                repository.Insert(practicalActivityLog);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -1279,14 +1279,14 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Area> localScyllaRepo = new AreaLiteDBRepo(db);
-                IRepository<Speciality> localScyllaRepoSpeciality = new SpecialityLiteDBRepo(db);
+                IRepository<Area> localAreaRepo = new AreaLiteDBRepo(db);
+                IRepository<Speciality> localSpecialityRepo = new SpecialityLiteDBRepo(db);
                 // The specialities are rebuilt from every cloud row of the area, and each one is
                 // inserted locally before the area that lists it.
                 area.Speciality = new List<Speciality>();
                 var scyllaRepo = new AreaSpecialityScyllaDBRepo(_session);
-                var localArea = scyllaRepo.GetAllByArea(syncLogItem.EntityID.Split('~')[0]).ToList();
-                foreach (var item in localArea)
+                var areaSpecialities = scyllaRepo.GetAllByArea(syncLogItem.EntityID.Split('~')[0]).ToList();
+                foreach (var item in areaSpecialities)
                 {
                     //Speciality logic
                     Speciality speciality = new Speciality
@@ -1295,10 +1295,10 @@ public class DataSynchronizerService : BackgroundService
                         Title = item.SpecialityName,
                         IsActive = true
                     };
-                    localScyllaRepoSpeciality.Insert(speciality);
+                    localSpecialityRepo.Insert(speciality);
                     area.Speciality.Add(speciality);
                 }
-                localScyllaRepo.Insert(area);
+                localAreaRepo.Insert(area);
             });
             using var cluster = Cluster.Builder()
                 .AddContactPoint(_databaseSettings.ScyllaDb.ContactPoint)
@@ -1320,8 +1320,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Area> localScyllaRepo = new AreaLiteDBRepo(db);
-                localScyllaRepo.Update(area);
+                IRepository<Area> localAreaRepo = new AreaLiteDBRepo(db);
+                localAreaRepo.Update(area);
                 var filterId = "";
                 if (syncLogItem.EntityID.Contains('~'))
                 {
@@ -1330,9 +1330,9 @@ public class DataSynchronizerService : BackgroundService
                 else {
                     filterId = syncLogItem.EntityID;
                 }
-                        var selectedArea = localScyllaRepo.GetObject(filterId);
-                IRepository<Speciality> localScyllaRepoSpeciality = new SpecialityLiteDBRepo(db);
-                var specialities = localScyllaRepoSpeciality.GetAll().ToList();
+                        var selectedArea = localAreaRepo.GetObject(filterId);
+                IRepository<Speciality> localSpecialityRepo = new SpecialityLiteDBRepo(db);
+                var specialities = localSpecialityRepo.GetAll().ToList();
                 foreach (var item in syncLogItem.ModifiedChanges)
                 {
                     // NewValue has the form "id~title". For example, "S7~Cardiology" gives id "S7"
@@ -1342,11 +1342,11 @@ public class DataSynchronizerService : BackgroundService
                     var title = item.NewValue.Contains("~") ? item.NewValue.Split("~")[1] : item.NewValue;
                     if (item.PropertyName == "SpecialityName")
                     {
-                        // The flag is true when the speciality id already exists locally. In that
+                        // exists is true when the speciality id is already held locally. In that
                         // case the else branch renames and reactivates it; otherwise a new
                         // speciality is inserted.
-                        bool isNew = specialities.Exists(x => x.SpecialityID == idToFilter);
-                        if (!isNew)
+                        bool exists = specialities.Exists(x => x.SpecialityID == idToFilter);
+                        if (!exists)
                         {
                             Speciality speciality = new Speciality
                             {
@@ -1354,17 +1354,17 @@ public class DataSynchronizerService : BackgroundService
                                 Title = title,
                                 IsActive = true
                             };
-                            localScyllaRepoSpeciality.Insert(speciality);
+                            localSpecialityRepo.Insert(speciality);
                         }
                         else
                         {
                             // The speciality must also appear in the area's own Speciality list.
                             // If it does not, Find returns null and this line throws.
                             var filteredSpeciality = selectedArea.Speciality.Find(x => x.SpecialityID == idToFilter).SpecialityID;
-                            var selectedSpeciality = localScyllaRepoSpeciality.GetObject(filteredSpeciality);
+                            var selectedSpeciality = localSpecialityRepo.GetObject(filteredSpeciality);
                             selectedSpeciality.Title = title;
                             selectedSpeciality.IsActive = true;
-                            localScyllaRepoSpeciality.Update(selectedSpeciality);
+                            localSpecialityRepo.Update(selectedSpeciality);
                         }
                     }
                 }
@@ -1399,27 +1399,27 @@ public class DataSynchronizerService : BackgroundService
 
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Area> localScyllaRepo = new AreaLiteDBRepo(db);
-                IRepository<Speciality> localScyllaRepoSpeciality = new SpecialityLiteDBRepo(db);
+                IRepository<Area> localAreaRepo = new AreaLiteDBRepo(db);
+                IRepository<Speciality> localSpecialityRepo = new SpecialityLiteDBRepo(db);
                 var scyllaRepo = new AreaSpecialityScyllaDBRepo(_session);
                 if (!string.IsNullOrEmpty(specialityID))
                 {
-                    var spec1 = localScyllaRepoSpeciality.GetObject(specialityID);
-                    localScyllaRepoSpeciality.Delete(spec1);
-                    var r = area.Speciality.Find(s => s.SpecialityID == specialityID);
-                    area.Speciality.Remove(r);
-                    localScyllaRepo.Update(area);
+                    var speciality = localSpecialityRepo.GetObject(specialityID);
+                    localSpecialityRepo.Delete(speciality);
+                    var listedSpeciality = area.Speciality.Find(s => s.SpecialityID == specialityID);
+                    area.Speciality.Remove(listedSpeciality);
+                    localAreaRepo.Update(area);
                 }
                 else
                 {
-                    var localArea = scyllaRepo.GetAllByArea(areaID).ToList();
-                    foreach (var item in localArea)
+                    var areaSpecialities = scyllaRepo.GetAllByArea(areaID).ToList();
+                    foreach (var item in areaSpecialities)
                     {
-                        var spec2 = localScyllaRepoSpeciality.GetObject(item.SpecialityID.ToString());
+                        var speciality = localSpecialityRepo.GetObject(item.SpecialityID.ToString());
 
-                        localScyllaRepoSpeciality.Delete(spec2);
+                        localSpecialityRepo.Delete(speciality);
                     }
-                    localScyllaRepo.Delete(area);
+                    localAreaRepo.Delete(area);
                 }
             });
             using var cluster = Cluster.Builder()
@@ -1472,8 +1472,8 @@ public class DataSynchronizerService : BackgroundService
             var modulePracticalsList = practicalScyllaRepo.GetAllByModuleID(moduleID)
                 .OrderBy(m => m.PracticalID)
                 .ToList();
-            var clientMachinesScyllaRepo = new ClientModulesScyllaDBRepo(session);
-            var clientModules = clientMachinesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
+            var clientModulesScyllaRepo = new ClientModulesScyllaDBRepo(session);
+            var clientModules = clientModulesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
             ClientModules? module = null;
             if (Guid.TryParse(moduleID, out Guid moduleGuid))
             {
@@ -1484,8 +1484,8 @@ public class DataSynchronizerService : BackgroundService
             var moduleExpiryDate = module.ExpiresOn;
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Speciality> localScyllaRepoSpeciality = new SpecialityLiteDBRepo(db);
-                var localArea = localScyllaRepoSpeciality.GetAll().ToList();
+                IRepository<Speciality> localSpecialityRepo = new SpecialityLiteDBRepo(db);
+                var specialities = localSpecialityRepo.GetAll().ToList();
                 IRepository<Module> localModuleRepo = new ModuleLiteDBRepo(db);
                 var oldModule = localModuleRepo.GetObject(moduleID);
                 IRepository<Practical> practicalRepo = new PracticalLiteDBRepo(db);
@@ -1498,8 +1498,8 @@ public class DataSynchronizerService : BackgroundService
                     // than patching it.
                     foreach (var item in oldModule.Practicals)
                     {
-                        var PracticalToDelete = practicalRepo.GetObject(item.PracticalID);
-                        practicalRepo.Delete(PracticalToDelete);
+                        var practicalToDelete = practicalRepo.GetObject(item.PracticalID);
+                        practicalRepo.Delete(practicalToDelete);
                     }
                     localModuleRepo.Delete(oldModule);
 
@@ -1526,20 +1526,20 @@ public class DataSynchronizerService : BackgroundService
                     UpdatedBy = modulePracticalsList[0].UpdatedBy != null ? Convert.ToString(modulePracticalsList[0].UpdatedBy.Item1) : null,
                     UpdatedOn = modulePracticalsList[0].UpdatedOn ?? DateTime.MinValue
                 };
-                foreach (var d in modulePracticalsList)
+                foreach (var modulePractical in modulePracticalsList)
                 {
                     var practical = new Practical
                     {
-                        PracticalID = d.PracticalID.ToString(),
-                        CreatedBy = d.CreatedBy != null ? Convert.ToString(d.CreatedBy.Item1) : null,
-                        CreatedOn = d.CreatedOn,
-                        Description = d.PracticalDescription,
-                        Order = d.PracticalOrder,
-                        Title = d.PracticalTitle,
+                        PracticalID = modulePractical.PracticalID.ToString(),
+                        CreatedBy = modulePractical.CreatedBy != null ? Convert.ToString(modulePractical.CreatedBy.Item1) : null,
+                        CreatedOn = modulePractical.CreatedOn,
+                        Description = modulePractical.PracticalDescription,
+                        Order = modulePractical.PracticalOrder,
+                        Title = modulePractical.PracticalTitle,
                         Module = moduleID,
-                        UpdatedBy = d.UpdatedBy != null ? Convert.ToString(d.UpdatedBy.Item1) : null,
-                        UpdatedOn = d.UpdatedOn ?? DateTime.MinValue,
-                        IsDeleted = d.IsDeleted
+                        UpdatedBy = modulePractical.UpdatedBy != null ? Convert.ToString(modulePractical.UpdatedBy.Item1) : null,
+                        UpdatedOn = modulePractical.UpdatedOn ?? DateTime.MinValue,
+                        IsDeleted = modulePractical.IsDeleted
                     };
                     practicalRepo.Insert(practical);
                     module.Practicals.Add(practical);
@@ -1583,8 +1583,8 @@ public class DataSynchronizerService : BackgroundService
 
             IRepository<ModulePracticals> scyllaRepo = new ModulePracticalsScyllaDBRepo(_session);
             var modulePracticals = scyllaRepo.GetObject(syncActivityLog.EntityID);
-            var clientMachinesScyllaRepo = new ClientModulesScyllaDBRepo(_session);
-            var clientModules = clientMachinesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
+            var clientModulesScyllaRepo = new ClientModulesScyllaDBRepo(_session);
+            var clientModules = clientModulesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
             ClientModules? module = null;
             if (Guid.TryParse(moduleID, out Guid moduleGuid))
             {
@@ -1593,8 +1593,8 @@ public class DataSynchronizerService : BackgroundService
             var moduleExpiryDate = module.ExpiresOn;
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Speciality> localScyllaRepoSpeciality = new SpecialityLiteDBRepo(db);
-                var localArea = localScyllaRepoSpeciality.GetAll().ToList();
+                IRepository<Speciality> localSpecialityRepo = new SpecialityLiteDBRepo(db);
+                var specialities = localSpecialityRepo.GetAll().ToList();
                 IRepository<Module> repository = new ModuleLiteDBRepo(db);
                 var module = repository.GetObject(moduleID);
                 IRepository<Practical> localPracticalRepo = new PracticalLiteDBRepo(db);
@@ -1650,11 +1650,11 @@ public class DataSynchronizerService : BackgroundService
                     {
                         // Speciality links use Item2 of each Specialities tuple as the speciality
                         // ID. Specialities not found locally are skipped.
-                        var spData = localArea.Find(s => s.SpecialityID == sp.Item2.ToString());
+                        var spData = specialities.Find(s => s.SpecialityID == sp.Item2.ToString());
                         if (spData != null)
                         {
                             spData.Module.Add(module);
-                            localScyllaRepoSpeciality.Update(spData);
+                            localSpecialityRepo.Update(spData);
                         }
                     }
 
@@ -1717,11 +1717,11 @@ public class DataSynchronizerService : BackgroundService
                     //Module Speciality
                     foreach (var sp in modulePracticals.Specialities)
                     {
-                        var spData = localArea.Find(s => s.SpecialityID == sp.Item2.ToString());
+                        var spData = specialities.Find(s => s.SpecialityID == sp.Item2.ToString());
                         if (spData != null)
                         {
                             spData.Module.Add(module);
-                            localScyllaRepoSpeciality.Update(spData);
+                            localSpecialityRepo.Update(spData);
                         }
                     }
                 }
@@ -1782,11 +1782,11 @@ public class DataSynchronizerService : BackgroundService
                     //Module Speciality
                     foreach (var sp in modulePracticals.Specialities)
                     {
-                        var spData = localArea.Find(s => s.SpecialityID == sp.Item2.ToString());
+                        var spData = specialities.Find(s => s.SpecialityID == sp.Item2.ToString());
                         if (spData != null)
                         {
                             spData.Module.Add(module);
-                            localScyllaRepoSpeciality.Update(spData);
+                            localSpecialityRepo.Update(spData);
                         }
                     }
                 }
@@ -1816,9 +1816,9 @@ public class DataSynchronizerService : BackgroundService
 
 
             var clientPackageScyllaRepo = new ClientPackagesScyllaDBRepo(_session);
-            var clientpackages = clientPackageScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
+            var clientPackageList = clientPackageScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
 
-            var clientPackages = clientpackages.FirstOrDefault(x => x.PackageID == Guid.Parse(packageID));
+            var clientPackage = clientPackageList.FirstOrDefault(x => x.PackageID == Guid.Parse(packageID));
 
             //1. Delete the existing LiteDB ods
             Package packageObj = null;
@@ -1834,9 +1834,9 @@ public class DataSynchronizerService : BackgroundService
                     packageRepository.Delete(packageObj);
                 }
             });
-            // A package missing from the client's package list leaves clientPackages null, and
+            // A package missing from the client's package list leaves clientPackage null, and
             // this line throws.
-            if (clientPackages.IsDeleted == false)
+            if (clientPackage.IsDeleted == false)
             {
                 AddPackagePracticalScyllaToLite(packageID, syncActivityLog);
             }
@@ -1941,11 +1941,11 @@ public class DataSynchronizerService : BackgroundService
 
 
                 var clientPackageScyllaRepo = new ClientPackagesScyllaDBRepo(_session);
-                var clientpackages = clientPackageScyllaRepo.GetAll(clientID.ToString()).ToList();
+                var clientPackageList = clientPackageScyllaRepo.GetAll(clientID.ToString()).ToList();
 
-                // A package that is not in the client's list leaves clientPackages null, and
+                // A package that is not in the client's list leaves clientPackage null, and
                 // ExpiresOn then throws for this practical.
-                var clientPackages = clientpackages.FirstOrDefault(x => x.PackageID == packageId);
+                var clientPackage = clientPackageList.FirstOrDefault(x => x.PackageID == packageId);
 
                 package = new Package
                 {
@@ -1959,7 +1959,7 @@ public class DataSynchronizerService : BackgroundService
                     Area = areaSpecData?.AreaName ?? "Unknown Area",
                     Speciality = areaSpecData?.SpecialityName ?? "Unknown Speciality",
                     Children = new List<PackageFolder>(),
-                    ExpiresOn = clientPackages.ExpiresOn != null ? clientPackages.ExpiresOn : null
+                    ExpiresOn = clientPackage.ExpiresOn != null ? clientPackage.ExpiresOn : null
                 };
                 packages[packageId] = package;
                 Console.WriteLine($"Created new package: {package.Title}");
@@ -1970,7 +1970,7 @@ public class DataSynchronizerService : BackgroundService
             // The Module field of the practical comes from the module that owns it in
             // module_practicals. When no module is found, this practical is skipped by the catch
             // below.
-            var modulePracticalsList = modulePracticalsScyllaRepo.GetModuleByPractical(practicalId.ToString());
+            var modulePractical = modulePracticalsScyllaRepo.GetModuleByPractical(practicalId.ToString());
 
             
 
@@ -1981,7 +1981,7 @@ public class DataSynchronizerService : BackgroundService
                 Title = packagePractical.PracticalTitle ?? packagePractical.Title ?? "Unknown Practical",
                 Description = packagePractical.PracticalDescription ?? packagePractical.Description ?? "",
                 Order = packagePractical.PracticalOrder,
-                Module = modulePracticalsList.ModuleID.ToString(),
+                Module = modulePractical.ModuleID.ToString(),
                 CreatedOn = packagePractical.CreatedOn,
                 CreatedBy = packagePractical.CreatedBy != null ? packagePractical.CreatedBy.Item1.ToString() : "",
                 UpdatedOn = packagePractical.UpdatedOn ?? DateTime.MinValue,
@@ -2169,8 +2169,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Package> scyllaRepo = new PackageLiteDBRepo(db);
-                scyllaRepo.Insert(package);
+                IRepository<Package> repository = new PackageLiteDBRepo(db);
+                repository.Insert(package);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -2185,8 +2185,8 @@ public class DataSynchronizerService : BackgroundService
         {
             await _sharedDbService.ExecuteAsync(db =>
             {
-                IRepository<Package> scyllaRepo = new PackageLiteDBRepo(db);
-                scyllaRepo.Update(package);
+                IRepository<Package> repository = new PackageLiteDBRepo(db);
+                repository.Update(package);
             });
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
             syncRepository.Update(syncLogItem);
@@ -2270,11 +2270,11 @@ public class DataSynchronizerService : BackgroundService
                 await _sharedDbService.ExecuteAsync(db =>
                 {
                     var vrAnalyticsLocalRepo = new VRAnalyticsLiteDBRepo(db);
-                    var vrAnalyticsRepo = vrAnalyticsLocalRepo.GetObject(log.LogID.ToString());
+                    var vrAnalyticsLog = vrAnalyticsLocalRepo.GetObject(log.LogID.ToString());
                     // A row is inserted only when its LogID is not already present locally.
                     // Existing local rows are never overwritten, so running this again adds
                     // nothing new.
-                    if (vrAnalyticsRepo == null)
+                    if (vrAnalyticsLog == null)
                     {
                         var vrAnalytics = TransformUnityLogToVRAnalytics(log, db);
                         vrAnalyticsLocalRepo.Insert(vrAnalytics);

@@ -49,10 +49,10 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
         }
 
         /// <summary>
-        /// Each argument is a single id, not a list: it becomes one dictionary key with one result,
+        /// Each argument is a single id: it becomes one dictionary key with one result,
         /// so totalCount is at most 2. Passing both null gives "Success: 0/0".
         /// </summary>
-        public static async Task<DownloadResults> DownloadImagesAsync(string moduleIds = null, string packageIds = null)
+        public static async Task<DownloadResults> DownloadImagesAsync(string moduleId = null, string packageId = null)
         {
             // Only the blob client is checked, since Initialize always sets the assets path in the
             // same call.
@@ -65,18 +65,18 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
 
 
 
-            // Download module images if list is provided
-            if (moduleIds != null)
+            // Download the module image if an id is provided
+            if (moduleId != null)
             {
-                Console.WriteLine($"Downloading {moduleIds} module images...");
-                results.ModuleResults[moduleIds] = await DownloadModuleImage(moduleIds);
+                Console.WriteLine($"Downloading {moduleId} module images...");
+                results.ModuleResults[moduleId] = await DownloadModuleImage(moduleId);
             }
 
-            // Download package images if list is provided
-            if (packageIds != null)
+            // Download the package image if an id is provided
+            if (packageId != null)
             {
-                Console.WriteLine($"Downloading {packageIds} package images...");
-                results.PackageResults[packageIds] = await DownloadPackageImage(packageIds);
+                Console.WriteLine($"Downloading {packageId} package images...");
+                results.PackageResults[packageId] = await DownloadPackageImage(packageId);
             }
 
             // Log results

@@ -9,21 +9,21 @@ namespace SylaTor.HubSynchronization.WorkerService.Services
 {
 
     /// <summary>
-    /// Writes to an NLog target rooted at the given app path, at Debug level and above.
+    /// Writes to an NLog target at the given log file path, at Debug level and above.
     /// </summary>
     public class LoggingService
     {
 
         private readonly Dictionary<LogTargets, object> _logTargets;
         private SerilogAdapter _serilogAdapter;
-        private string _appPath = "";
+        private string _logPath = "";
 
-        public LoggingService(string appPath)
+        public LoggingService(string logPath)
         {
-            _appPath = appPath;
+            _logPath = logPath;
             _logTargets = new Dictionary<LogTargets, object>
              {
-                    { LogTargets.NLog, _appPath }
+                    { LogTargets.NLog, _logPath }
              };
             _serilogAdapter = new SerilogAdapter(LogLevels.Debug, _logTargets);
         }

@@ -70,12 +70,12 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                 List<ScyllaDbModel.AssessmentData> assessmentData = new List<ScyllaDbModel.AssessmentData>();
                 if (source.AssessmentData != null)
                 {
-                    foreach (LiteDbModel.AssessmentData asd in source.AssessmentData)
+                    foreach (LiteDbModel.AssessmentData assessment in source.AssessmentData)
                     {
                         assessmentData.Add(new ScyllaDbModel.AssessmentData()
                         {
-                            QuizName = asd.QuizName,
-                            ScorePercent = asd.ScorePercent
+                            QuizName = assessment.QuizName,
+                            ScorePercent = assessment.ScorePercent
                         });
                     }
                 }
@@ -83,12 +83,12 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                 List<ScyllaDbModel.TaskData> taskData = new List<ScyllaDbModel.TaskData>();
                 if (source.TaskData != null)
                 {
-                    foreach (LiteDbModel.TaskData taskdata in source.TaskData)
+                    foreach (LiteDbModel.TaskData task in source.TaskData)
                     {
                         taskData.Add(new ScyllaDbModel.TaskData()
                         {
-                            TaskName = taskdata.TaskName,
-                            TaskStatus = taskdata.TaskStatus
+                            TaskName = task.TaskName,
+                            TaskStatus = task.TaskStatus
                         });
                     }
                 }

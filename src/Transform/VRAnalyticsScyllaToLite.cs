@@ -62,12 +62,12 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                     List<LiteDbModel.AssessmentData> assessmentData = new List<LiteDbModel.AssessmentData>();
                     if (source.AssessmentData != null)
                     {
-                        foreach (ScyllaDbModel.AssessmentData asd in source.AssessmentData)
+                        foreach (ScyllaDbModel.AssessmentData sourceAssessment in source.AssessmentData)
                         {
                             LiteDbModel.AssessmentData assessment = new LiteDbModel.AssessmentData()
                             {
-                                QuizName = asd.QuizName,
-                                ScorePercent = asd.ScorePercent
+                                QuizName = sourceAssessment.QuizName,
+                                ScorePercent = sourceAssessment.ScorePercent
                             };
                             assessmentData.Add(assessment);
                         }
@@ -76,12 +76,12 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                     List<LiteDbModel.TaskData> taskData = new List<LiteDbModel.TaskData>();
                     if (source.TaskData != null)
                     {
-                        foreach (ScyllaDbModel.TaskData taskData1 in source.TaskData)
+                        foreach (ScyllaDbModel.TaskData sourceTask in source.TaskData)
                         {
                             LiteDbModel.TaskData task = new LiteDbModel.TaskData()
                             {
-                                TaskName = taskData1.TaskName,
-                                TaskStatus = taskData1.TaskStatus
+                                TaskName = sourceTask.TaskName,
+                                TaskStatus = sourceTask.TaskStatus
                             };
                             taskData.Add(task);
                         }

@@ -33,8 +33,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public IEnumerable<ClientUsers> GetAll()
         {
             var mapper = new Mapper(_session);
-            var blobs = mapper.Fetch<ClientUsers>("SELECT * FROM client_users");
-            return blobs.AsQueryable();
+            var result = mapper.Fetch<ClientUsers>("SELECT * FROM client_users");
+            return result.AsQueryable();
         }
 
         public ClientUsers GetObject(string userID)
@@ -42,8 +42,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             var mapper = new Mapper(_session);
             // The id must be a GUID string, or Guid.Parse throws a FormatException. A missing row
             // gives null.
-            var blobs = mapper.FirstOrDefault<ClientUsers>("SELECT * FROM client_users WHERE user_id=?", Guid.Parse(userID));
-            return blobs;
+            var result = mapper.FirstOrDefault<ClientUsers>("SELECT * FROM client_users WHERE user_id=?", Guid.Parse(userID));
+            return result;
         }
 
         public void Insert(ClientUsers item)

@@ -32,8 +32,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public IEnumerable<ConfigurationSettings> GetAll()
         {
             var mapper = new Mapper(_session);
-            var blobs = mapper.Fetch<ConfigurationSettings>("SELECT * FROM configuration_settings");
-            return blobs.AsQueryable();
+            var result = mapper.Fetch<ConfigurationSettings>("SELECT * FROM configuration_settings");
+            return result.AsQueryable();
         }
 
         public ConfigurationSettings GetObject(string id)
@@ -41,8 +41,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             var mapper = new Mapper(_session);
             // Takes the client id as a GUID string, and an unparsable value throws. A client with
             // no settings gives null.
-            var blobs = mapper.FirstOrDefault<ConfigurationSettings>("SELECT * FROM configuration_settings WHERE client_id=?", Guid.Parse(id));
-            return blobs;
+            var result = mapper.FirstOrDefault<ConfigurationSettings>("SELECT * FROM configuration_settings WHERE client_id=?", Guid.Parse(id));
+            return result;
         }
 
         public void Insert(ConfigurationSettings item)

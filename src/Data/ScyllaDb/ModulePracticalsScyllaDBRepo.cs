@@ -57,10 +57,9 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         {
 
             string moduleID = Convert.ToString(id.Split("~")[0]);
-            // The second part is bound to practical_id, whatever the local name says.
-            string topicID = Convert.ToString(id.Split("~")[1]);
+            string practicalID = Convert.ToString(id.Split("~")[1]);
             var mapper = new Mapper(_session);
-            var modulePracticals = mapper.Fetch<ModulePracticals>("SELECT * FROM module_practicals where module_id=? and practical_id=?", Guid.Parse(moduleID), Guid.Parse(topicID)).FirstOrDefault();
+            var modulePracticals = mapper.Fetch<ModulePracticals>("SELECT * FROM module_practicals where module_id=? and practical_id=?", Guid.Parse(moduleID), Guid.Parse(practicalID)).FirstOrDefault();
             return modulePracticals;
         }
 

@@ -49,9 +49,9 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             var mapper = new Mapper(_session);
             // All three key parts are bound, so this returns at most one row, or null when no row
             // matches.
-            var PackagePractical = mapper.FirstOrDefault<PackagePracticals>("SELECT * FROM package_practicals where package_id=? AND topic_id=?" +
+            var packagePractical = mapper.FirstOrDefault<PackagePracticals>("SELECT * FROM package_practicals where package_id=? AND topic_id=?" +
                 " AND practical_id=?", Guid.Parse(packageID), Guid.Parse(topicID), Guid.Parse(practicalId));
-            return PackagePractical;
+            return packagePractical;
         }
 
         /// <summary>
@@ -60,8 +60,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public IEnumerable<PackagePracticals> GetPackagePracticals(string id)
         {
             var mapper = new Mapper(_session);
-            var PackagePractical = mapper.Fetch<PackagePracticals>("SELECT * FROM package_practicals where package_id=?", Guid.Parse(id));
-            return PackagePractical;
+            var packagePracticals = mapper.Fetch<PackagePracticals>("SELECT * FROM package_practicals where package_id=?", Guid.Parse(id));
+            return packagePracticals;
         }
 
         public void Insert(PackagePracticals item)

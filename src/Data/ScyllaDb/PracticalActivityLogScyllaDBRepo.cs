@@ -28,16 +28,16 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public IEnumerable<PracticalLog> GetAll()
         {
             var mapper = new Mapper(_session);
-            var blobs = mapper.Fetch<PracticalLog>("SELECT * FROM log_practicals");
-            return blobs.AsQueryable();
+            var result = mapper.Fetch<PracticalLog>("SELECT * FROM log_practicals");
+            return result.AsQueryable();
         }
 
         public PracticalLog GetObject(string id)
         {
             var mapper = new Mapper(_session);
             // Looks up one log row by log_id, a GUID string. Returns null when no row is found.
-            var blobs = mapper.FirstOrDefault<PracticalLog>("SELECT * FROM log_practicals WHERE log_id=?", Guid.Parse(id));
-            return blobs;
+            var result = mapper.FirstOrDefault<PracticalLog>("SELECT * FROM log_practicals WHERE log_id=?", Guid.Parse(id));
+            return result;
         }
 
         public void Insert(PracticalLog item)
@@ -112,8 +112,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
             // query is addressed by. The server scans and filters rows, so cost grows with the
             // table size.
             string query = "SELECT * FROM log_practicals WHERE client_id = ? AND created_on > ? ALLOW FILTERING";
-            var blobs = mapper.Fetch<PracticalLog>(query, clientID, lastSyncDate);
-            return blobs.AsQueryable();
+            var result = mapper.Fetch<PracticalLog>(query, clientID, lastSyncDate);
+            return result.AsQueryable();
         }
 
         /// <summary>
@@ -124,8 +124,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         {
             var mapper = new Mapper(_session);
             string query = "SELECT * FROM log_practicals WHERE client_id = ? ALLOW FILTERING";
-            var blobs = mapper.Fetch<PracticalLog>(query, clientID);
-            return blobs.AsQueryable();
+            var result = mapper.Fetch<PracticalLog>(query, clientID);
+            return result.AsQueryable();
         }
     }
 }

@@ -46,7 +46,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         {
             try {
                 var table = new Table<UserLog>(_session);
-                var userDetails = new UserLog
+                var userLog = new UserLog
                 {
                     LogID = item.LogID,
                     ClientID = item.ClientID,
@@ -56,7 +56,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     Action = item.Action,
                     CreatedOn = item.CreatedOn
                 };
-                table.Insert(userDetails).Execute();
+                table.Insert(userLog).Execute();
             }
             catch(Exception ex)
             {

@@ -78,7 +78,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                     var table = new Table<UnityLog>(_session);
                     // Only the listed fields are copied, so a new UnityLog property is not stored
                     // until it is added here.
-                    var userDetails = new UnityLog
+                    var unityLog = new UnityLog
                     {
                         LogID = item.LogID,
                         ClientID = item.ClientID,
@@ -102,7 +102,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
                         TaskData = item.TaskData
 
                     };
-                    table.Insert(userDetails).Execute();
+                    table.Insert(unityLog).Execute();
 
                 }
                 
