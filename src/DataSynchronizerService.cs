@@ -60,7 +60,6 @@ public class DataSynchronizerService : BackgroundService
         // 08:00 and so on. ExecuteAsync returns once the timer exists; the timer keeps the later
         // runs going.
         _timer = new System.Threading.Timer(async _ => await SyncData(), null, _interval, _interval);
-        await Task.CompletedTask;
     }
     public async Task SyncData()
     {
@@ -538,9 +537,9 @@ public class DataSynchronizerService : BackgroundService
                 IRepository<Client> repository = new ClientLiteDBRepo(db);
                 return repository.GetObject(syncActivityLog.EntityID);
             });
-            IRepository<SylaTor.HubSynchronization.ScyllaDbModel.Clients> scyllaRepo = new ClientScyllaDBRepo(_session);
+            IRepository<Clients> scyllaRepo = new ClientScyllaDBRepo(_session);
             var clientData = scyllaRepo.GetObject(syncActivityLog.EntityID);
-            IDataTransformer<Client, SylaTor.HubSynchronization.ScyllaDbModel.Clients> service = new ClientLiteToScylla(_sharedDbService);
+            IDataTransformer<Client, Clients> service = new ClientLiteToScylla(_sharedDbService);
             var transformedClients = service.Transform(client, syncActivityLog.ModifiedChanges);
             if (clientData == null)
             {
@@ -554,11 +553,11 @@ public class DataSynchronizerService : BackgroundService
         }
         finally { _session?.Dispose(); }
     }
-    private async Task InsertClientItemAsync(SylaTor.HubSynchronization.ScyllaDbModel.Clients clients, SyncActivityLog syncLogItem)
+    private async Task InsertClientItemAsync(Clients clients, SyncActivityLog syncLogItem)
     {
         try
         {
-            IRepository<SylaTor.HubSynchronization.ScyllaDbModel.Clients> scyllaRepo = new ClientScyllaDBRepo(_session);
+            IRepository<Clients> scyllaRepo = new ClientScyllaDBRepo(_session);
             scyllaRepo.Insert(clients);
             await _sharedDbService.ExecuteAsync(db =>
             {
@@ -571,11 +570,11 @@ public class DataSynchronizerService : BackgroundService
             loggingService.LogError(MethodBase.GetCurrentMethod().DeclaringType.FullName, syncLogItem.SyncActivityLogID, ex);
         }
     }
-    private async Task UpdateClientItemAsync(SylaTor.HubSynchronization.ScyllaDbModel.Clients clients, SyncActivityLog syncLogItem)
+    private async Task UpdateClientItemAsync(Clients clients, SyncActivityLog syncLogItem)
     {
         try
         {
-            IRepository<SylaTor.HubSynchronization.ScyllaDbModel.Clients> scyllaRepo = new ClientScyllaDBRepo(_session);
+            IRepository<Clients> scyllaRepo = new ClientScyllaDBRepo(_session);
             scyllaRepo.Update(clients);
             await _sharedDbService.ExecuteAsync(db =>
             {
@@ -812,7 +811,7 @@ public class DataSynchronizerService : BackgroundService
             _session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
             var scyllaRepo = new ClientScyllaDBRepo(_session);
             var clients = scyllaRepo.GetObject(syncActivityLog.EntityID);
-            IDataTransformer<SylaTor.HubSynchronization.ScyllaDbModel.Clients, Client> service = new ClientScyllaToLite(_sharedDbService);
+            IDataTransformer<Clients, Client> service = new ClientScyllaToLite(_sharedDbService);
             var clientData = service.Transform(clients, syncActivityLog.ModifiedChanges);
             var client = await _sharedDbService.ExecuteAsync(db =>
             {
@@ -1006,25 +1005,25 @@ public class DataSynchronizerService : BackgroundService
             var vrAnalytics = scyllaRepo.GetObject(syncActivityLog.EntityID);
             var vrAnalyticsData = new VRAnalytics
             {
-                VRAnalyticsLogID = vrAnalytics.LogID!,
+                VRAnalyticsLogID = vrAnalytics.LogID,
                 UserPin = Convert.ToInt32(vrAnalytics.UserPIN),
                 ModuleId = vrAnalytics.ModuleID,
                 PracticalId = vrAnalytics.PracticalID,
-                FpsDrop = vrAnalytics.FPSDrop!,
-                DeviceModel = vrAnalytics.DeviceModel!,
-                DeviceName = vrAnalytics.DeviceName!,
-                VrDeviceModel = vrAnalytics.VRDeviceModel!,
-                SessionDuration = vrAnalytics.SessionDuration!,
-                EngagementTime = vrAnalytics.EngagementTime!,
+                FpsDrop = vrAnalytics.FPSDrop,
+                DeviceModel = vrAnalytics.DeviceModel,
+                DeviceName = vrAnalytics.DeviceName,
+                VrDeviceModel = vrAnalytics.VRDeviceModel,
+                SessionDuration = vrAnalytics.SessionDuration,
+                EngagementTime = vrAnalytics.EngagementTime,
                 LocationData = new LiteDbModel.LocationData()
                 {
                     Ip = vrAnalytics.LocationData?.IP,
                     City = vrAnalytics.LocationData?.City,
                     Loc = vrAnalytics.LocationData?.Loc
-                }!,
-                IsModuleCompleted = vrAnalytics.IsModuleCompleted!,
-                TaskCompletionRate = vrAnalytics.TaskCompletionRate!,
-                TaskSkipRate = vrAnalytics.TaskSkipRate!,
+                },
+                IsModuleCompleted = vrAnalytics.IsModuleCompleted,
+                TaskCompletionRate = vrAnalytics.TaskCompletionRate,
+                TaskSkipRate = vrAnalytics.TaskSkipRate,
                 ClientID = vrAnalytics.ClientID,
                 StartTime = vrAnalytics.StartTime,
                 EndTime = vrAnalytics.EndTime,
@@ -1109,11 +1108,11 @@ public class DataSynchronizerService : BackgroundService
             var userActivityLog = scyllaRepo.GetObject(syncActivityLog.EntityID);
             var userActivityLogData = new UserActivityLog
             {
-                UserActivityLogID = userActivityLog.LogID!,
-                ClientID = Convert.ToString(userActivityLog.ClientID)!,
-                UserID = Convert.ToString(userActivityLog.UserID)!,
-                Action = userActivityLog.Action!,
-                MachineID = userActivityLog.MachineID!,
+                UserActivityLogID = userActivityLog.LogID,
+                ClientID = Convert.ToString(userActivityLog.ClientID),
+                UserID = Convert.ToString(userActivityLog.UserID),
+                Action = userActivityLog.Action,
+                MachineID = userActivityLog.MachineID,
                 ModuleID = Convert.ToString(userActivityLog.ModuleID),
                 CreatedOn = userActivityLog.CreatedOn
             };
@@ -1165,14 +1164,14 @@ public class DataSynchronizerService : BackgroundService
             var practicalActivityLog = scyllaRepo.GetObject(syncActivityLog.EntityID);
             var practicalActivityLogData = new PracticalActivityLog
             {
-                LogId = practicalActivityLog.LogID!,
-                LoggedInUser = Convert.ToString(practicalActivityLog.LoggedInUser)!,
-                PracticalUser = practicalActivityLog.PracticalUser!,
-                PracticalID = Convert.ToString(practicalActivityLog.PracticalID)!,
+                LogId = practicalActivityLog.LogID,
+                LoggedInUser = Convert.ToString(practicalActivityLog.LoggedInUser),
+                PracticalUser = practicalActivityLog.PracticalUser,
+                PracticalID = Convert.ToString(practicalActivityLog.PracticalID),
                 PackageID = Convert.ToString(practicalActivityLog.PackageID),
-                ClientID = Convert.ToString(practicalActivityLog.ClientID)!,
+                ClientID = Convert.ToString(practicalActivityLog.ClientID),
                 ModuleID = Convert.ToString(practicalActivityLog.ModuleID),
-                MachineID = practicalActivityLog.MachineID!,
+                MachineID = practicalActivityLog.MachineID,
                 StartTime = practicalActivityLog.StartTime,
                 EndTime = practicalActivityLog.EndTime,
                 CreatedOn = practicalActivityLog.CreatedOn
@@ -1350,7 +1349,7 @@ public class DataSynchronizerService : BackgroundService
                         {
                             Speciality speciality = new Speciality
                             {
-                                SpecialityID = Convert.ToString(idToFilter),
+                                SpecialityID = idToFilter,
                                 Title = title,
                                 IsActive = true
                             };
@@ -1465,7 +1464,7 @@ public class DataSynchronizerService : BackgroundService
             session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
             // The module id is the part of EntityID before the first '~'. For example, "M1~P3"
             // gives "M1", and "M1" alone gives "M1".
-            var moduleID = Convert.ToString(syncActivityLog.EntityID.Split("~")[0]); // Get module ID from sync log
+            var moduleID = syncActivityLog.EntityID.Split("~")[0]; // Get module ID from sync log
             var practicalScyllaRepo = new ModulePracticalsScyllaDBRepo(session);
             // Practicals are ordered by PracticalID, which sets the order in which they are
             // inserted and added to module.Practicals.
@@ -1474,7 +1473,7 @@ public class DataSynchronizerService : BackgroundService
                 .ToList();
             var clientModulesScyllaRepo = new ClientModulesScyllaDBRepo(session);
             var clientModules = clientModulesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
-            ClientModules? module = null;
+            ClientModules module = null;
             if (Guid.TryParse(moduleID, out Guid moduleGuid))
             {
                 module = clientModules.FirstOrDefault(x => x.ModuleID == moduleGuid);
@@ -1547,8 +1546,7 @@ public class DataSynchronizerService : BackgroundService
                 localModuleRepo.Insert(module);
 
             });
-            var filterID = moduleID;
-            var result = await ImageDownloader.DownloadImagesAsync(filterID);
+            await ImageDownloader.DownloadImagesAsync(moduleID);
 
 
 
@@ -1578,14 +1576,14 @@ public class DataSynchronizerService : BackgroundService
                 .WithQueryOptions(new QueryOptions().SetConsistencyLevel(Enum.Parse<ConsistencyLevel>(_databaseSettings.ScyllaDb.Consistency)))
                 .Build();
             _session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
-            var moduleID = Convert.ToString(syncActivityLog.EntityID.Split("~")[0]);
-            var practicalID = Convert.ToString(syncActivityLog.EntityID.Split("~")[1]);
+            var moduleID = syncActivityLog.EntityID.Split("~")[0];
+            var practicalID = syncActivityLog.EntityID.Split("~")[1];
 
             IRepository<ModulePracticals> scyllaRepo = new ModulePracticalsScyllaDBRepo(_session);
             var modulePracticals = scyllaRepo.GetObject(syncActivityLog.EntityID);
             var clientModulesScyllaRepo = new ClientModulesScyllaDBRepo(_session);
             var clientModules = clientModulesScyllaRepo.GetAll(syncActivityLog.ClientID.ToString()).ToList();
-            ClientModules? module = null;
+            ClientModules module = null;
             if (Guid.TryParse(moduleID, out Guid moduleGuid))
             {
                 module = clientModules.FirstOrDefault(x => x.ModuleID == moduleGuid);
@@ -1812,7 +1810,7 @@ public class DataSynchronizerService : BackgroundService
                 .WithQueryOptions(new QueryOptions().SetConsistencyLevel(Enum.Parse<ConsistencyLevel>(_databaseSettings.ScyllaDb.Consistency)))
                 .Build();
             _session = cluster.Connect(_databaseSettings.ScyllaDb.Keyspace);
-            var packageID = Convert.ToString(syncActivityLog.EntityID.Split("~")[0]);
+            var packageID = syncActivityLog.EntityID.Split("~")[0];
 
 
             var clientPackageScyllaRepo = new ClientPackagesScyllaDBRepo(_session);
@@ -1828,7 +1826,7 @@ public class DataSynchronizerService : BackgroundService
             db =>
             {
                 var packageRepository = new PackageLiteDBRepo(db);
-                packageObj = packageRepository!.GetObject(packageID);
+                packageObj = packageRepository.GetObject(packageID);
                 if (packageObj != null)
                 {
                     packageRepository.Delete(packageObj);
@@ -1843,9 +1841,8 @@ public class DataSynchronizerService : BackgroundService
            
 
             //03. Download images
-            var filterID = packageID;
             // Images for the package are downloaded whether or not the package was rebuilt.
-            var result = await ImageDownloader.DownloadImagesAsync(null,filterID);
+            await ImageDownloader.DownloadImagesAsync(null, packageID);
 
             // Mark sync log as processed
             IRepository<LogSync> syncRepository = new SyncScyllaDBRepo(_session);
@@ -1959,7 +1956,7 @@ public class DataSynchronizerService : BackgroundService
                     Area = areaSpecData?.AreaName ?? "Unknown Area",
                     Speciality = areaSpecData?.SpecialityName ?? "Unknown Speciality",
                     Children = new List<PackageFolder>(),
-                    ExpiresOn = clientPackage.ExpiresOn != null ? clientPackage.ExpiresOn : null
+                    ExpiresOn = clientPackage.ExpiresOn
                 };
                 packages[packageId] = package;
                 Console.WriteLine($"Created new package: {package.Title}");
@@ -2007,7 +2004,7 @@ public class DataSynchronizerService : BackgroundService
         {
             // Navigate/create topic folder structure - NO automatic sorting here
             var currentFolders = package.Children;
-            PackageFolder? parentFolder = null;
+            PackageFolder parentFolder = null;
 
             // Create nested folder structure from topic path
             if (packagePractical.TopicPath != null && packagePractical.TopicPath.Any())

@@ -128,7 +128,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                         if (rec.PropertyName.StartsWith("Address"))
                         {
                             destination.Address = new LiteDbModel.Address();
-                            LiteDbModel.Address? modifiedAddress = JsonConvert.DeserializeObject<LiteDbModel.Address>(rec.NewValue);
+                            LiteDbModel.Address modifiedAddress = JsonConvert.DeserializeObject<LiteDbModel.Address>(rec.NewValue);
                             destination.Address.Street1 = modifiedAddress.Street1;
                             destination.Address.Street2 = modifiedAddress.Street2;
                             destination.Address.Area = modifiedAddress.Area;
@@ -140,7 +140,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                         else if (rec.PropertyName.StartsWith("Contacts"))
                         {
                             destination.Contacts = new List<LiteDbModel.ContactNumber>();
-                            List<LiteDbModel.ContactNumber>? modifiedContactNumbers = JsonConvert.DeserializeObject<List<LiteDbModel.ContactNumber>>(rec.NewValue);
+                            List<LiteDbModel.ContactNumber> modifiedContactNumbers = JsonConvert.DeserializeObject<List<LiteDbModel.ContactNumber>>(rec.NewValue);
                             // AddRange throws when NewValue deserializes to null, so an empty list
                             // must arrive as "[]".
                             destination.Contacts.AddRange(modifiedContactNumbers);
@@ -171,13 +171,13 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                             if (rec.PropertyName == "FullName")
                             {
                                 destination.FullName = new LiteDbModel.FullName();
-                                LiteDbModel.FullName? modifiedFullName = JsonConvert.DeserializeObject<LiteDbModel.FullName>(rec.NewValue);
+                                LiteDbModel.FullName modifiedFullName = JsonConvert.DeserializeObject<LiteDbModel.FullName>(rec.NewValue);
                                 destination.FullName = modifiedFullName;
                             }
                         }
                         else if (rec.PropertyName == "Roles")
                         {
-                            List<string>? modifiedRoles = JsonConvert.DeserializeObject<List<string>>(rec.NewValue);
+                            List<string> modifiedRoles = JsonConvert.DeserializeObject<List<string>>(rec.NewValue);
                             destination.Roles = modifiedRoles;
                         }
                         else if (rec.PropertyName == "UpdatedBy")

@@ -54,7 +54,7 @@ namespace SylaTor.HubSynchronization.WorkerService.Transform
                 }
                 // LocationData stays null when the source has none, whereas the reverse mapping
                 // produces an empty object.
-                ScyllaDbModel.LocationData? locationData = null;
+                ScyllaDbModel.LocationData locationData = null;
                 if (source.LocationData != null)
                 {
                     locationData = new ScyllaDbModel.LocationData()

@@ -56,8 +56,8 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public ModulePracticals GetObject(string id)
         {
 
-            string moduleID = Convert.ToString(id.Split("~")[0]);
-            string practicalID = Convert.ToString(id.Split("~")[1]);
+            string moduleID = id.Split("~")[0];
+            string practicalID = id.Split("~")[1];
             var mapper = new Mapper(_session);
             var modulePracticals = mapper.Fetch<ModulePracticals>("SELECT * FROM module_practicals where module_id=? and practical_id=?", Guid.Parse(moduleID), Guid.Parse(practicalID)).FirstOrDefault();
             return modulePracticals;

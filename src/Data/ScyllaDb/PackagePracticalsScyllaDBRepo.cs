@@ -43,9 +43,9 @@ namespace SylaTor.HubSynchronization.WorkerService.Data.ScyllaDb
         public PackagePracticals GetObject(string id)
         {
 
-            string packageID = Convert.ToString(id.Split("~")[0]);
-            string topicID = Convert.ToString(id.Split("~")[1]);
-            string practicalId = Convert.ToString(id.Split("~")[2]);
+            string packageID = id.Split("~")[0];
+            string topicID = id.Split("~")[1];
+            string practicalId = id.Split("~")[2];
             var mapper = new Mapper(_session);
             // All three key parts are bound, so this returns at most one row, or null when no row
             // matches.
