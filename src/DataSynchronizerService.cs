@@ -1818,7 +1818,7 @@ public class DataSynchronizerService : BackgroundService
 
             var clientPackage = clientPackageList.FirstOrDefault(x => x.PackageID == Guid.Parse(packageID));
 
-            //1. Delete the existing LiteDB ods
+            // Delete the existing LiteDB package
             Package packageObj = null;
             // The local package is deleted first and rebuilt from the cloud rows, which hold the
             // current values, unless the client package is deleted.
@@ -1840,7 +1840,7 @@ public class DataSynchronizerService : BackgroundService
             }
            
 
-            //03. Download images
+            // Download images
             // Images for the package are downloaded whether or not the package was rebuilt.
             await ImageDownloader.DownloadImagesAsync(null, packageID);
 
@@ -1927,7 +1927,7 @@ public class DataSynchronizerService : BackgroundService
             Console.WriteLine($"Processing: Package {packageId}, Topic '{packagePractical.TopicTitle}' (order: {packagePractical.TopicOrder}), " +
                              $"Practical '{packagePractical.PracticalTitle}' (order: {packagePractical.PracticalOrder})");
 
-            // 1. Get or create package
+            // Get or create package
             if (!packages.TryGetValue(packageId, out var package))
             {
                 var areaRepo = new AreaSpecialityScyllaDBRepo(_session);
@@ -1962,7 +1962,7 @@ public class DataSynchronizerService : BackgroundService
                 Console.WriteLine($"Created new package: {package.Title}");
             }
 
-            // 2. Get module ID for practical
+            // Get module ID for practical
             var modulePracticalsScyllaRepo = new ModulePracticalsScyllaDBRepo(_session);
             // The Module field of the practical comes from the module that owns it in
             // module_practicals. When no module is found, this practical is skipped by the catch
@@ -1971,7 +1971,7 @@ public class DataSynchronizerService : BackgroundService
 
             
 
-            // 3. Create practical
+            // Create practical
             var practical = new Practical
             {
                 PracticalID = practicalId.ToString(),
@@ -1986,7 +1986,7 @@ public class DataSynchronizerService : BackgroundService
                 IsDeleted = packagePractical.IsDeleted
             };
 
-            // 4. Add practical to package structure with proper ordering
+            // Add practical to package structure with proper ordering
             AddPracticalToPackageStructure(package, packagePractical, practical);
         }
         catch (Exception ex)
