@@ -27,7 +27,7 @@ public class DataSynchronizerService : BackgroundService
     private TimeSpan _firstRunTime;
     private TimeSpan _interval;
     private const int BatchSize = 1000;
-    private const int MaxParallelBatches = 5;
+    private const int MaxPendingTasks = 5;
     private List<Task> tasks = new List<Task>();
     private LiteDatabase _configLiteDb;
     private DatabaseSettings _databaseSettings;
@@ -168,13 +168,13 @@ public class DataSynchronizerService : BackgroundService
                  MachineID = _machineID
             };
             ImageDownloader.Initialize(_storageConnectionString);
-            var syncActivityLog = repo.GetAll().ToList();
-            int totalRecordsScylla = syncActivityLog.Count();
+            var syncActivityLogs = repo.GetAll().ToList();
+            int totalRecordsScylla = syncActivityLogs.Count();
             int processedScylla = 0;
 
             while (processedScylla < totalRecordsScylla)
             {
-                var currentBatchScylla = syncActivityLog.AsQueryable().Skip(processedScylla).Take(BatchSize).ToList();
+                var currentBatchScylla = syncActivityLogs.AsQueryable().Skip(processedScylla).Take(BatchSize).ToList();
                 await ProcessBatchScyllaToLiteAsync(currentBatchScylla);
                 processedScylla += currentBatchScylla.Count;
             }
@@ -207,9 +207,9 @@ public class DataSynchronizerService : BackgroundService
         }
     }
 
-    private async Task ProcessBatchAsync(List<SyncActivityLog> syncActivityLog)
+    private async Task ProcessBatchAsync(List<SyncActivityLog> syncActivityLogs)
     {
-        foreach (SyncActivityLog item in syncActivityLog)
+        foreach (SyncActivityLog item in syncActivityLogs)
         {
             switch (item.TableName)
             {
@@ -232,9 +232,9 @@ public class DataSynchronizerService : BackgroundService
                     await ProcessVRAnalyticsLiteToScylla(item);
                     break;
             }
-            // Queued writes are awaited once five or more are pending. The limit counts queued
-            // tasks, not batches, and whatever is left is awaited after the loop.
-            if (tasks.Count < MaxParallelBatches) continue;
+            // Queued writes are awaited once MaxPendingTasks or more are pending, and whatever is
+            // left is awaited after the loop.
+            if (tasks.Count < MaxPendingTasks) continue;
             await Task.WhenAll(tasks);
             tasks.Clear();
         }
@@ -752,9 +752,9 @@ public class DataSynchronizerService : BackgroundService
 
 
     //Cloud to Local
-    private async Task ProcessBatchScyllaToLiteAsync(List<LogSync> syncActivityLog)
+    private async Task ProcessBatchScyllaToLiteAsync(List<LogSync> syncActivityLogs)
     {
-        foreach (var item in syncActivityLog)
+        foreach (var item in syncActivityLogs)
         {
             switch (item.TableName)
             {
@@ -792,7 +792,7 @@ public class DataSynchronizerService : BackgroundService
                     await ProcessLogPracticalsScyllaToLite(item);
                     break;
             }
-            if (tasks.Count < MaxParallelBatches) continue;
+            if (tasks.Count < MaxPendingTasks) continue;
             await Task.WhenAll(tasks);
             tasks.Clear();
         }
